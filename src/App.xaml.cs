@@ -1,0 +1,8 @@
+using System.Windows;
+using Newtonsoft.Json;
+
+namespace SWriter;
+
+public partial class App : Application
+{
+}
