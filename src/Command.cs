@@ -92,6 +92,8 @@ namespace SWriter
             SendECDHPublicKey = 0x55,
             SendEncryptWriteKey = 0x56,
             SendReadICInformation = 0x5A,
+            SendReadSQ710xChipCodeIndex = 0x5B,
+            SendReadICInformation_SQ710x_TestKey = 0x5C,
             CheckDownloadContent = 0x60,
             CheckDataIntegrity = 0x61,
             DoAction = 0x70,
@@ -105,6 +107,19 @@ namespace SWriter
             EngineerModeDoTest = 0xE1,
             EngineerModeReceiveTestResult = 0xE2,
             ICSelfTest = 0xEA,
+        }
+        /// <summary>
+        /// Byte offsets in a frame.
+        /// </summary>
+        public enum Index : int
+        {
+            CMD1 = 2,
+            DATA1 = 9,
+            DATA2 = 10
+        }
+        public enum IAP_Device_Status : int
+        {
+            IAP_ENTER = 0x01
         }
         public enum StatusCode : int
         {

@@ -96,7 +96,10 @@ public enum ICIndex
     SQ7705_ADM,
     SQ7705_USR,
     SQ7515,
-    Count
+    Count,
+    SQ7708_C,
+    SQ7710_USR,
+    SQ7711_USR
 }
 
 /// <summary>

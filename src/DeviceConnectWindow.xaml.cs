@@ -1,4 +1,3 @@
-using WpfUsbMonitor;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;

@@ -84,7 +84,7 @@ namespace SWriter
             // The test item's enum value is split into high and low bytes and placed at offsets 4
             // and 5 of the six-byte parameter block; offsets 0 to 3 stay zero.
             Array.Copy(Command.MakeByteArrayByEndianness(new byte[] { (byte)(((int)nowTestItem >> 8) & 0xff), (byte)((int)nowTestItem & 0xff) }, 2), 0, cmdParamArray, 4, 2);
-            if (!Command.DoCommand(MainWindow._stream, Command.CMD.EngineerModeDoTest, cmdParamArray))
+            if (!Command.DoCommand(MainWindow._stream, Command.CMD.EngineerModeDoTest, cmdParamArray, null))
             {
                 addLog("Do Test Command Fail\n");
                 return;

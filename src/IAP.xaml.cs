@@ -326,3 +326,17 @@ namespace SWriter
         }
     }
 }
+
+namespace SWriter
+{
+    class IAP_GUI_Ctrl
+    {
+        /// <summary>
+        /// IAP.BootMode, byte 59 of the version reply.
+        /// </summary>
+        public enum IAPBootMode
+        {
+            FW_upgrade = 2
+        }
+    }
+}

@@ -314,9 +314,8 @@ namespace SWriter
 
             info[65] = (byte)BootOTPSelectionValue;
             info[66] = (byte)BootActionValue;
-            // The boot key is included only for the HSEC and MSEC product IDs, whatever BootKey
-            // says.
-            if (info[0] == (byte)ICdef.P.HSEC || info[0] == (byte)ICdef.P.MSEC)
+            // The boot key is included only for the two SQ7705 product IDs, whatever BootKey says.
+            if (info[0] == (byte)ProductID.SQ7705_ADM || info[0] == (byte)ProductID.SQ7705_USR)
                 Array.Copy(Compute.GetByteArray(BootKeyContent), 0, info, 67, 16);
 
             // When the write key is disabled, 32 '0' characters take its place so the record

@@ -14,7 +14,6 @@ using Newtonsoft.Json.Linq;
 using System.Threading;
 using System.ComponentModel;
 using System.Security.Cryptography;
-using WpfUsbMonitor;
 using System.Windows.Forms;
 using System.Collections.Concurrent;
 
@@ -301,7 +300,7 @@ namespace SWriter
                 return;
             }
             //Software/Firmware version check
-            if (About.SWFWVersionCheckResult != ICDefine.VersionCheckResult.Success)
+            if (About.SWFWVersionCheckResult != About.VersionCheckResult.Pass)
             {
                 AppendLog(GetVersionCheckResultString(About.SWFWVersionCheckResult) + "\n");
                 System.Windows.MessageBox.Show(GetVersionCheckResultString(About.SWFWVersionCheckResult));
@@ -528,7 +527,7 @@ namespace SWriter
                 return false;
             }
 
-            if (recv[(int)Command.Index.DATA2] == (int)Command.SWriterStatus.Ready)
+            if (recv[(int)Command.Index.DATA2] == (int)Command.StatusCode.Ready)
             {
                 return true;
             }

@@ -28,7 +28,6 @@ using System.Runtime.CompilerServices;
 using static SWriter.MainWindow;
 using static System.Net.Mime.MediaTypeNames;
 using System.Windows.Controls;
-using static WpfUsbMonitor.WpfCustomControlLibrary.ToastPrompt;
 using System.Windows.Controls;
 using System.Text;
 using System.ComponentModel;
@@ -44,7 +43,6 @@ using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using WpfUsbMonitor;
 using Microsoft.Win32;
 using System.Linq;
 using System.Windows.Controls;
@@ -125,7 +123,7 @@ namespace SWriter
                     ret = DataDecoder_UserData_Txt(content);
                 }
 
-                if (ret == DecoderResult.Pass)
+                if (ret == DecoderResult.Success)
                 {
                     AppendLog(this.FindResource("LoadFileSuccessMsg")?.ToString() + " (" + openFileDialog.FileName + ")\n", (int)LogLevel.Info);
                     // The name and CRC are shown only on Pass. An empty CRC box is how other code
@@ -325,7 +323,7 @@ namespace SWriter
                 {
                     return CheckConfigContentResult.ADPasswordNG;
                 }
-                else if (CB_ICType.Text.Contains(ICIndex.SQ7705.ToString()) && PB_BootKey_Mask.Tag.ToString() != "Pass")
+                else if (CB_ICType.Text.Contains("SQ7705") && PB_BootKey_Mask.Tag.ToString() != "Pass")
                 {
                     return CheckConfigContentResult.BootKeyNG;
                 }
@@ -578,7 +576,7 @@ namespace SWriter
             // The key is wiped whether decoding passed or failed, before any result is handled.
             Array.Clear(FileEncryptDeviceKey, 0, 32);
             AppendLog(this.FindResource("LoadFile")?.ToString() + " " + loadFileResult.ToString() + "\n", (int)LogLevel.Info);
-            if (loadFileResult == LoadFileResult.Pass)
+            if (loadFileResult == LoadFileResult.Success)
             {
                 SetGUIFromICConfig();
                 GUI_MainPageUpdateInfo();

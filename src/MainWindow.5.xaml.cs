@@ -1,9 +1,7 @@
-using BouncyCastle_Encrypte;
 using HidSharp;
 using HidSharp.Experimental;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using SWriter.Properties;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -19,7 +17,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
 using System.Windows.Shapes;
-using WpfUsbMonitor;
 
 namespace SWriter
 {
@@ -314,7 +311,7 @@ namespace SWriter
                     result = DataProcess.DataDecoder_SQ710xCompare_Json(jsonStr, ICDefine.GetICindex(CB_ICType_ReadIC.SelectedItem.ToString()));
                 }
 
-                if (result == DataProcess.DecoderResult.OK)
+                if (result == DataProcess.DecoderResult.Success)
                 {
                     AppendLog($"{FindResource("LoadFileSuccessMsg")?.ToString()} ({fileDialog.FileName})\n", 0);
                     TB_SQ710xCompare_FileName.Text = System.IO.Path.GetFileName(fileDialog.FileName);

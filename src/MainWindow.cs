@@ -265,7 +265,7 @@ namespace SWriter
                         }
 
                         //處理預設監聽指令
-                        if (recvData[2] == (byte)Command.CMD.ActionProgressReport && Command.CheckRecviveCommnadFormat(recvData))
+                        if (recvData[2] == (byte)Command.CMD.ReceiveDeviceActionReport && Command.CheckRecviveCommnadFormat(recvData))
                         {
                             this.Dispatcher.Invoke(() =>
                             {
@@ -289,7 +289,8 @@ namespace SWriter
                         //處理加密封包
                         //解密：AES-128
                         byte[] decrypt_responseData_Listen = EncryptUtil.DecryptAES128(recvData, EncryptUtil.ECDHSecretKey);
-                        if (decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadICInformation && decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadSQ710xChipCodeIndex && decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadICInformation_SQ710x_TestKey)
+                        if (decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadICInformation && decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadSQ710xChipCodeIndex && decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadICInformation_SQ710x_TestKey
+                            && decrypt_responseData_Listen[2] != (byte)Command.CMD.DoAction && decrypt_responseData_Listen[2] != (byte)Command.CMD.EngineerModeReceiveTestResult && decrypt_responseData_Listen[2] != (byte)Command.CMD.ICSelfTest)
                             continue;
                         if (Command.CheckRecviveCommnadFormat(decrypt_responseData_Listen))
                         {
@@ -540,7 +541,7 @@ namespace SWriter
             }
 
             //檢查動作執行結果
-            if (recviveData[9] != (byte)Command.ReadICResult.ReadICPass)
+            if (recviveData[9] != (byte)Command.ReadICResult.Ready)
             {
                 //顯示執行狀態(或類型)
                 try

@@ -1,5 +1,3 @@
-using Command;
-using HelpClass;
 using System;
 using System.Net.NetworkInformation;
 using System.Security.Policy;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 
-using WpfViewModel;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 

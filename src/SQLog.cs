@@ -1,0 +1,21 @@
+namespace SWriter
+{
+    /// <summary>
+    /// Log windows, passed to AppendLog as its targetWin.
+    /// </summary>
+    class SQLog
+    {
+        public enum LogLevel
+        {
+            Info = 0
+        }
+    }
+
+    /// <summary>
+    /// AppendLog takes an int window number, so the mode is a constant.
+    /// </summary>
+    static class AppendLogMode
+    {
+        public const int Default = 0;
+    }
+}
