@@ -121,7 +121,9 @@ namespace SWriter
 
             // The stream is static and shared; the device and version check right after uses it.
             _stream = UsbControl.GetHidStream();
-            CheckDeviceConnectAndVersion();
+            // The check may open DeviceConnectWindow owned by this window, which WPF allows only
+            // once this window is shown.
+            ContentRendered += (sender, e) => CheckDeviceConnectAndVersion();
             RB_AutoGen.IsChecked = true;
             TB_FilePath_CMDTest.Text = "";
             Btn_SendCheckCRCCMD.IsEnabled = false;
