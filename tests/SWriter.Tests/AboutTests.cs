@@ -1,0 +1,20 @@
+using Xunit;
+
+namespace SWriter.Tests
+{
+    public class AboutTests
+    {
+        [Theory]
+        [InlineData("V1.30 (20240501)", true, "Pass")]
+        [InlineData("V1.20", false, "FWVerionNotMatch")]
+        [InlineData("V1.40", false, "SWVerionNotMatch")]
+        [InlineData("?????", false, "FWVerionAbnormal")]
+        public void CheckVersionComparesSoftwareAndFirmware(string firmware, bool pass, string result)
+        {
+            About.FWVersion = firmware;
+            About.HWVersion = "V1.0";
+            Assert.Equal(pass, About.CheckVersion());
+            Assert.Equal(result, About.SWFWVersionCheckResult.ToString());
+        }
+    }
+}

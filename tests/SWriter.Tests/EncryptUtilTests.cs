@@ -1,0 +1,63 @@
+using System;
+using System.Linq;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Xunit;
+
+namespace SWriter.Tests
+{
+    public class EncryptUtilTests
+    {
+        [Fact]
+        public void SharedSecretAgreesWithThePeer()
+        {
+            X9ECParameters curve = ECNamedCurveTable.GetByName("secp256r1");
+            ECDomainParameters domain = new ECDomainParameters(curve.Curve, curve.G, curve.N, curve.H);
+            ECKeyPairGenerator generator = new ECKeyPairGenerator();
+            generator.Init(new ECKeyGenerationParameters(domain, new SecureRandom()));
+            AsymmetricCipherKeyPair peer = generator.GenerateKeyPair();
+            byte[] peerPublic = ((ECPublicKeyParameters)peer.Public).Q.GetEncoded();
+
+            EncryptUtil.ECDH_GenerateKeyPair();
+            byte[] secret = EncryptUtil.ECDH_CalculateShareSceret(peerPublic.Skip(1).Take(32).ToArray(), peerPublic.Skip(33).ToArray());
+
+            ECDHBasicAgreement agreement = new ECDHBasicAgreement();
+            agreement.Init(peer.Private);
+            byte[] ours = new byte[] { 0x04 }.Concat(EncryptUtil.ECDH_PubKeyX).Concat(EncryptUtil.ECDH_PubKeyY).ToArray();
+            byte[] expected = agreement.CalculateAgreement(new ECPublicKeyParameters(curve.Curve.DecodePoint(ours), domain)).ToByteArrayUnsigned();
+            Assert.Equal(new byte[32 - expected.Length].Concat(expected).ToArray(), secret);
+        }
+
+        [Fact]
+        public void AesHelpersInvertEachOther()
+        {
+            byte[] text = Enumerable.Range(0, 48).Select(i => (byte)i).ToArray();
+            byte[] key16 = Enumerable.Range(100, 16).Select(i => (byte)i).ToArray();
+            byte[] key32 = Enumerable.Range(100, 32).Select(i => (byte)i).ToArray();
+            Func<byte[], byte[], byte[]>[][] pairs =
+            {
+                new Func<byte[], byte[], byte[]>[] { EncryptUtil.EncryptAES128, EncryptUtil.DecryptAES128 },
+                new Func<byte[], byte[], byte[]>[] { EncryptUtil.EncryptAES128_CBC, EncryptUtil.DecryptAES128_CBC },
+            };
+            Func<byte[], byte[], byte[]>[][] pairs256 =
+            {
+                new Func<byte[], byte[], byte[]>[] { EncryptUtil.EncryptAES256, EncryptUtil.DecryptAES256 },
+                new Func<byte[], byte[], byte[]>[] { EncryptUtil.EncryptAES256_CBC, EncryptUtil.DecryptAES256_CBC },
+            };
+            foreach (var pair in pairs)
+            {
+                Assert.NotEqual(text, pair[0](text, key16));
+                Assert.Equal(text, pair[1](pair[0](text, key16), key16));
+            }
+            foreach (var pair in pairs256)
+            {
+                Assert.NotEqual(text, pair[0](text, key32));
+                Assert.Equal(text, pair[1](pair[0](text, key32), key32));
+            }
+        }
+    }
+}

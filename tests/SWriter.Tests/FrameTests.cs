@@ -1,0 +1,88 @@
+using System;
+using Xunit;
+
+namespace SWriter.Tests
+{
+    public class FrameTests : IDisposable
+    {
+        public void Dispose()
+        {
+            Command.EndiannessSetting = Command.ENDIANNESS.LITTLE_ENDIAN;
+            ICConfig.Clear();
+        }
+
+        /// <summary>
+        /// Two bytes of a frame read in the configured order.
+        /// </summary>
+        private static int Value(byte[] frame, int offset)
+        {
+            return Command.GetValueFromEndiannessData(new byte[] { frame[offset], frame[offset + 1] });
+        }
+
+        private static byte[] Slice(byte[] frame, int offset, int length)
+        {
+            byte[] part = new byte[length];
+            Array.Copy(frame, offset, part, 0, length);
+            return part;
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void FramesHoldTheirFieldsAndPassTheCheck(int order)
+        {
+            Command.EndiannessSetting = (Command.ENDIANNESS)order;
+            byte[] address = { 0x00, 0x01, 0x20, 0x30 };
+            byte[] data = { 0xA1, 0xA2, 0xA3, 0xA4, 0xA5 };
+
+            byte[] write = Command.MakeWriteCmd(address, data, Command.RWMode.FWData);
+            Assert.True(Command.CheckRecviveCommnadFormat(write));
+            Assert.Equal(16, Value(write, 0));
+            Assert.Equal((byte)Command.CMD.WriteFWData, write[2]);
+            Assert.Equal(Command.MakeByteArrayByEndianness(address, 4), Slice(write, 3, 4));
+            Assert.Equal(5, Value(write, 7));
+            Assert.Equal(data, Slice(write, 9, 5));
+
+            byte[] read = Command.MakeReadCmd(address, 48, Command.RWMode.NVR);
+            // A read request is 11 bytes, one short of the smallest frame the check takes, so its
+            // CRC is checked here.
+            Assert.Equal(11, Value(read, 0));
+            Assert.Equal(Command.MakeByteArrayByEndianness(Crc16Ccitt.ComputeChecksumBytes(read, 9), 2), Slice(read, 9, 2));
+            Assert.Equal((byte)Command.CMD.ReadNVR, read[2]);
+            Assert.Equal(Command.MakeByteArrayByEndianness(address, 4), Slice(read, 3, 4));
+            Assert.Equal(48, Value(read, 7));
+
+            byte[] para = { 1, 2, 3, 4, 5, 6 };
+            byte[] other = Command.MakeOtherCmd(Command.CMD.DoAction, para, new byte[] { 0x05 });
+            Assert.True(Command.CheckRecviveCommnadFormat(other));
+            Assert.Equal(12, Value(other, 0));
+            Assert.Equal((byte)Command.CMD.DoAction, other[2]);
+            Assert.Equal(para, Slice(other, 3, 6));
+            Assert.Equal(0x05, other[9]);
+
+            ICConfig.ICindex = ICIndex.SQ7705_USR;
+            ICConfig.LockKeyMemory = true;
+            ICConfig.OCDPassword = true;
+            ICConfig.BootActionValue = BootAction.HoldMCU;
+            ICConfig.BootKeyContent = "00112233445566778899AABBCCDDEEFF";
+            byte[] info = Command.MakeSendInfoCmd();
+            Assert.True(Command.CheckRecviveCommnadFormat(info));
+            Assert.Equal(45, Value(info, 0));
+            Assert.Equal((byte)Command.CMD.SendInformation, info[2]);
+            Assert.Equal((byte)ProductID.SQ7705_USR, info[9]);
+            Assert.Equal(ICConfig.GetICtypeSetting(), Slice(info, 10, 2));
+            Assert.Equal(ICConfig.GetProtectSetting(), Slice(info, 12, 2));
+            Assert.Equal((byte)BootAction.HoldMCU, info[26]);
+            Assert.Equal(Compute.GetByteArray(ICConfig.BootKeyContent), Slice(info, 27, 16));
+        }
+
+        [Fact]
+        public void ABrokenCrcFailsTheCheck()
+        {
+            byte[] frame = Command.MakeOtherCmd(Command.CMD.RequestSWriterStatus, null, new byte[] { 0x55, 0x01 });
+            Assert.True(Command.CheckRecviveCommnadFormat(frame));
+            frame[10] ^= 0x01;
+            Assert.False(Command.CheckRecviveCommnadFormat(frame));
+        }
+    }
+}
