@@ -38,25 +38,17 @@ namespace SWriter.Tests
             byte[] text = Enumerable.Range(0, 48).Select(i => (byte)i).ToArray();
             byte[] key16 = Enumerable.Range(100, 16).Select(i => (byte)i).ToArray();
             byte[] key32 = Enumerable.Range(100, 32).Select(i => (byte)i).ToArray();
-            Func<byte[], byte[], byte[]>[][] pairs =
+            var pairs = new (Func<byte[], byte[], byte[]> encrypt, Func<byte[], byte[], byte[]> decrypt, byte[] key)[]
             {
-                new Func<byte[], byte[], byte[]>[] { EncryptUtil.EncryptAES128, EncryptUtil.DecryptAES128 },
-                new Func<byte[], byte[], byte[]>[] { EncryptUtil.EncryptAES128_CBC, EncryptUtil.DecryptAES128_CBC },
-            };
-            Func<byte[], byte[], byte[]>[][] pairs256 =
-            {
-                new Func<byte[], byte[], byte[]>[] { EncryptUtil.EncryptAES256, EncryptUtil.DecryptAES256 },
-                new Func<byte[], byte[], byte[]>[] { EncryptUtil.EncryptAES256_CBC, EncryptUtil.DecryptAES256_CBC },
+                (EncryptUtil.EncryptAES128, EncryptUtil.DecryptAES128, key16),
+                (EncryptUtil.EncryptAES128_CBC, EncryptUtil.DecryptAES128_CBC, key16),
+                (EncryptUtil.EncryptAES256, EncryptUtil.DecryptAES256, key32),
+                (EncryptUtil.EncryptAES256_CBC, EncryptUtil.DecryptAES256_CBC, key32),
             };
             foreach (var pair in pairs)
             {
-                Assert.NotEqual(text, pair[0](text, key16));
-                Assert.Equal(text, pair[1](pair[0](text, key16), key16));
-            }
-            foreach (var pair in pairs256)
-            {
-                Assert.NotEqual(text, pair[0](text, key32));
-                Assert.Equal(text, pair[1](pair[0](text, key32), key32));
+                Assert.NotEqual(text, pair.encrypt(text, pair.key));
+                Assert.Equal(text, pair.decrypt(pair.encrypt(text, pair.key), pair.key));
             }
         }
     }
