@@ -19,13 +19,6 @@ namespace SWriter.Tests
             return Command.GetValueFromEndiannessData(new byte[] { frame[offset], frame[offset + 1] });
         }
 
-        private static byte[] Slice(byte[] frame, int offset, int length)
-        {
-            byte[] part = new byte[length];
-            Array.Copy(frame, offset, part, 0, length);
-            return part;
-        }
-
         [Theory]
         [InlineData(0)]
         [InlineData(1)]
@@ -39,17 +32,17 @@ namespace SWriter.Tests
             Assert.True(Command.CheckRecviveCommnadFormat(write));
             Assert.Equal(16, Value(write, 0));
             Assert.Equal((byte)Command.CMD.WriteFWData, write[2]);
-            Assert.Equal(Command.MakeByteArrayByEndianness(address, 4), Slice(write, 3, 4));
+            Assert.Equal(Command.MakeByteArrayByEndianness(address, 4), write[3..7]);
             Assert.Equal(5, Value(write, 7));
-            Assert.Equal(data, Slice(write, 9, 5));
+            Assert.Equal(data, write[9..14]);
 
             byte[] read = Command.MakeReadCmd(address, 48, Command.RWMode.NVR);
             // A read request is 11 bytes, one short of the smallest frame the check takes, so its
             // CRC is checked here.
             Assert.Equal(11, Value(read, 0));
-            Assert.Equal(Command.MakeByteArrayByEndianness(Crc16Ccitt.ComputeChecksumBytes(read, 9), 2), Slice(read, 9, 2));
+            Assert.Equal(Command.MakeByteArrayByEndianness(Crc16Ccitt.ComputeChecksumBytes(read, 9), 2), read[9..11]);
             Assert.Equal((byte)Command.CMD.ReadNVR, read[2]);
-            Assert.Equal(Command.MakeByteArrayByEndianness(address, 4), Slice(read, 3, 4));
+            Assert.Equal(Command.MakeByteArrayByEndianness(address, 4), read[3..7]);
             Assert.Equal(48, Value(read, 7));
 
             byte[] para = { 1, 2, 3, 4, 5, 6 };
@@ -57,7 +50,7 @@ namespace SWriter.Tests
             Assert.True(Command.CheckRecviveCommnadFormat(other));
             Assert.Equal(12, Value(other, 0));
             Assert.Equal((byte)Command.CMD.DoAction, other[2]);
-            Assert.Equal(para, Slice(other, 3, 6));
+            Assert.Equal(para, other[3..9]);
             Assert.Equal(0x05, other[9]);
 
             ICConfig.ICindex = ICIndex.SQ7705_USR;
@@ -70,10 +63,10 @@ namespace SWriter.Tests
             Assert.Equal(45, Value(info, 0));
             Assert.Equal((byte)Command.CMD.SendInformation, info[2]);
             Assert.Equal((byte)ProductID.SQ7705_USR, info[9]);
-            Assert.Equal(ICConfig.GetICtypeSetting(), Slice(info, 10, 2));
-            Assert.Equal(ICConfig.GetProtectSetting(), Slice(info, 12, 2));
+            Assert.Equal(ICConfig.GetICtypeSetting(), info[10..12]);
+            Assert.Equal(ICConfig.GetProtectSetting(), info[12..14]);
             Assert.Equal((byte)BootAction.HoldMCU, info[26]);
-            Assert.Equal(Compute.GetByteArray(ICConfig.BootKeyContent), Slice(info, 27, 16));
+            Assert.Equal(Compute.GetByteArray(ICConfig.BootKeyContent), info[27..43]);
         }
 
         [Fact]
