@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace SWriter
@@ -80,11 +81,11 @@ namespace SWriter
                     SWFWVersionCheckResult = VersionCheckResult.Pass;
                     return true;
                 }
-                else if (Convert.ToDouble(sw) > Convert.ToDouble(fw))
+                else if (Convert.ToDouble(sw, CultureInfo.InvariantCulture) > Convert.ToDouble(fw, CultureInfo.InvariantCulture))
                 {
                     SWFWVersionCheckResult = VersionCheckResult.FWVerionNotMatch;
                 }
-                else if (Convert.ToDouble(sw) < Convert.ToDouble(fw))
+                else if (Convert.ToDouble(sw, CultureInfo.InvariantCulture) < Convert.ToDouble(fw, CultureInfo.InvariantCulture))
                 {
                     SWFWVersionCheckResult = VersionCheckResult.SWVerionNotMatch;
                 }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -357,6 +358,7 @@ namespace SWriter
             System.IO.StringReader reader = new System.IO.StringReader(sourceData);
             try
             {
+                int extendedAddress = 0;
                 while (reader.Peek() >= 0)
                 {
                     string text = reader.ReadLine();
@@ -371,7 +373,16 @@ namespace SWriter
                     int dataType = Convert.ToInt32(text.Substring(7, 2), 16);
                     int dataLength = Convert.ToInt32(text.Substring(1, 2), 16);
                     int dataAddress = Convert.ToInt32(text.Substring(3, 4), 16);
-                    Array.Copy(Compute.GetByteArray(text.Substring(9, dataLength * 2)), 0, tempData, dataAddress - startAddress, dataLength);
+                    // Types 02 and 04 set the upper address bits; no record but type 00 holds data.
+                    if (dataType == 2 || dataType == 4)
+                    {
+                        extendedAddress = Convert.ToInt32(text.Substring(9, 4), 16) << (dataType == 2 ? 4 : 16);
+                    }
+                    if (dataType != 0)
+                    {
+                        continue;
+                    }
+                    Array.Copy(Compute.GetByteArray(text.Substring(9, dataLength * 2)), 0, tempData, extendedAddress + dataAddress - startAddress, dataLength);
                 }
                 ICConfig.LoadFWFileCRC16 = Crc16Ccitt.ComputeChecksumBytes(tempData);
 
@@ -435,6 +446,7 @@ namespace SWriter
                 byte[] tempData_fw = Enumerable.ToArray(Enumerable.Repeat((byte)0xFF, fw_size));
                 byte[] tempData_nvr = Enumerable.ToArray(Enumerable.Repeat((byte)0xFF, nvr_size));
                 //FW
+                int extendedAddress = 0;
                 while (fw_reader.Peek() >= 0)
                 {
                     string text = fw_reader.ReadLine();
@@ -449,9 +461,19 @@ namespace SWriter
                     int dataType = Convert.ToInt32(text.Substring(7, 2), 16);
                     int dataLength = Convert.ToInt32(text.Substring(1, 2), 16);
                     int dataAddress = Convert.ToInt32(text.Substring(3, 4), 16);
-                    Array.Copy(Compute.GetByteArray(text.Substring(9, dataLength * 2)), 0, tempData_fw, dataAddress - fw_startAddress, dataLength);
+                    // Types 02 and 04 set the upper address bits; no record but type 00 holds data.
+                    if (dataType == 2 || dataType == 4)
+                    {
+                        extendedAddress = Convert.ToInt32(text.Substring(9, 4), 16) << (dataType == 2 ? 4 : 16);
+                    }
+                    if (dataType != 0)
+                    {
+                        continue;
+                    }
+                    Array.Copy(Compute.GetByteArray(text.Substring(9, dataLength * 2)), 0, tempData_fw, extendedAddress + dataAddress - fw_startAddress, dataLength);
                 }
                 //NVR
+                extendedAddress = 0;
                 while (nvr_reader.Peek() >= 0)
                 {
                     string text = nvr_reader.ReadLine();
@@ -466,7 +488,16 @@ namespace SWriter
                     int dataType = Convert.ToInt32(text.Substring(7, 2), 16);
                     int dataLength = Convert.ToInt32(text.Substring(1, 2), 16);
                     int dataAddress = Convert.ToInt32(text.Substring(3, 4), 16);
-                    Array.Copy(Compute.GetByteArray(text.Substring(9, dataLength * 2)), 0, tempData_nvr, dataAddress - nvr_startAddress, dataLength);
+                    // Types 02 and 04 set the upper address bits; no record but type 00 holds data.
+                    if (dataType == 2 || dataType == 4)
+                    {
+                        extendedAddress = Convert.ToInt32(text.Substring(9, 4), 16) << (dataType == 2 ? 4 : 16);
+                    }
+                    if (dataType != 0)
+                    {
+                        continue;
+                    }
+                    Array.Copy(Compute.GetByteArray(text.Substring(9, dataLength * 2)), 0, tempData_nvr, extendedAddress + dataAddress - nvr_startAddress, dataLength);
                 }
                 ICConfig.LoadFWFileCRC16 = Crc16Ccitt_FFFF.ComputeChecksumBytes(tempData_fw);
                 ICConfig.LoadNVRCRC16 = Crc16Ccitt_FFFF.ComputeChecksumBytes(tempData_nvr);
@@ -975,7 +1006,7 @@ namespace SWriter
         {
             try
             {
-                Convert.ToDouble(val);
+                Convert.ToDouble(val, CultureInfo.InvariantCulture);
                 return true;
             }
             catch { return false; }

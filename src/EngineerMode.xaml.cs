@@ -63,10 +63,10 @@ namespace SWriter
             if (!TestItemIsOnlyAction(nowTestItem))
             {
                 ((TextBox)this.FindName("TB_" + nowTestItem.ToString())).Text = "";
-                // The whole canvas is disabled while a test runs, so a second click cannot
-                // overwrite nowTestItem before the worker finishes.
-                GUI_EngineerModeComponentEnable(false);
             }
+            // The whole canvas is disabled while a test or action runs, so a second click cannot
+            // overwrite nowTestItem before the worker finishes.
+            GUI_EngineerModeComponentEnable(false);
             ProgressBarIndeterminate(true);
             BackgroundWorker bgwDoTest = new BackgroundWorker()
             {
@@ -128,14 +128,17 @@ namespace SWriter
 
         private void BGW_DoTest_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Action items return before the canvas is re-enabled, which is consistent with DoTest
-            // never disabling it for them.
+            // Action items have no result box, so they return once the canvas is re-enabled.
             ProgressBarIndeterminate(false);
+            GUI_EngineerModeComponentEnable(true);
+            if (e.Error != null)
+            {
+                addLog(e.Error.Message + "\n");
+            }
             if (TestItemIsOnlyAction(nowTestItem))
             {
                 return;
             }
-            GUI_EngineerModeComponentEnable(true);
             if (testResult)
             {
                 // The reading is in tenths of a volt: a raw 33 shows as "3.3V".
@@ -183,8 +186,7 @@ namespace SWriter
 
         /// <summary>
         /// Items numbered 0x51 and above only switch an output (power, display, LED, buzzer) and
-        /// return no result, so they have no result box, leave the page enabled and skip the reply
-        /// wait.
+        /// return no result, so they have no result box and skip the reply wait.
         /// </summary>
         private bool TestItemIsOnlyAction(TestItem testItem)
         {

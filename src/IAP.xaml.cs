@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 
 namespace SWriter
@@ -270,7 +271,7 @@ namespace SWriter
                     return false;
                 }
 
-                if (Convert.ToDouble(DeviceFWVer.Remove(0, 1)) > Convert.ToDouble(LoadFWFWVer.Remove(0, 1)))
+                if (Convert.ToDouble(DeviceFWVer.Remove(0, 1), CultureInfo.InvariantCulture) > Convert.ToDouble(LoadFWFWVer.Remove(0, 1), CultureInfo.InvariantCulture))
                 {
                     MessageBox.Show(this.FindResource("IAPCheckFWFileVersionOld").ToString());
                     return false;

@@ -122,6 +122,11 @@ namespace SWriter
             BootKeyContentMask = true;
             BootKeyIsLoad = false;
 
+            EncryptWriteKey = false;
+            EncryptWriteKeyContent = "";
+            EncryptWriteKeyContentMask = true;
+            EncryptWriteKeyIsLoad = false;
+
             MemoryList_FW.Clear();
             LoadFWFileName = "";
             LoadFWFileCRC16 = null;

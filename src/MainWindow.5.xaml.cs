@@ -177,6 +177,7 @@ namespace SWriter
             {
                 Btn_ReadIC_FW.Visibility = ICDefine.DefSup[(int)icIndex].MemoryRange_FW == null ? Visibility.Collapsed : Visibility.Visible;
                 Btn_ReadIC_UserData.Visibility = ICDefine.DefSup[(int)icIndex].MemoryRange_UserData == null ? Visibility.Collapsed : Visibility.Visible;
+                Btn_ReadIC_NVR.Visibility = ICDefine.DefSup[(int)icIndex].MemoryRange_NVR == null ? Visibility.Collapsed : Visibility.Visible;
 
                 // The settings panel appears only for types whose ProdID is above 128.
                 if ((int)ICDefine.DefSup[(int)icIndex].ProdID > 128) SP_Setting_ReadIC.Visibility = Visibility.Visible;
@@ -273,7 +274,10 @@ namespace SWriter
                     fileRW.Close();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+            }
         }
 
         private void ReadIC_LoadSQ710xCompareFile()
@@ -580,10 +584,12 @@ namespace SWriter
                 {
                     status = UsbControl.SendToUSB(_stream, SendBuff, RecvBuff);
                 }
-                catch { }
+                catch
+                {
+                    status = (int)UsbControl.HID_RESULT.STREAM_DEV_ERROR;
+                }
 
-                // A nonzero status means failure; a thrown exception leaves status at 0 and shows
-                // nothing.
+                // A nonzero status means failure; a thrown exception counts as a stream error.
                 if (status != 0)
                 {
                     TB_SendLog_Test.Text = "send fail = " + status.ToString();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace SWriter.Tests
@@ -15,6 +16,23 @@ namespace SWriter.Tests
             About.HWVersion = "V1.0";
             Assert.Equal(pass, About.CheckVersion());
             Assert.Equal(result, About.SWFWVersionCheckResult.ToString());
+        }
+
+        [Fact]
+        public void CheckVersionReadsVersionsAlikeInACommaDecimalCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                About.FWVersion = "V1.30";
+                About.HWVersion = "V1.0";
+                Assert.True(About.CheckVersion());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -31,6 +31,7 @@ namespace SWriter.Tests
             Assert.Equal(new byte[] { 0b00101000, 0 }, option);
 
             ICConfig.Clear();
+            Assert.Equal(new byte[2], ICConfig.GetProtectSetting());
             ICConfig.SetICtypeSetting(icType);
             ICConfig.SetProtectSetting(protect);
             ICConfig.SetProgramSetting(program);
