@@ -19,36 +19,16 @@ using static SWriter.SQLog;
 using static SWriter.IAP_GUI_Ctrl;
 using System.ComponentModel.Design;
 using System.Security.Principal;
-using Newtonsoft.Json.Linq;
-using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Automation.Peers;
 using HidSharp;
 using System.Runtime.CompilerServices;
 using static SWriter.MainWindow;
 using static System.Net.Mime.MediaTypeNames;
-using System.Windows.Controls;
-using System.Windows.Controls;
-using System.Text;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Data;
-using Newtonsoft.Json;
-using System.Windows.Markup;
-using System.ComponentModel.Design;
 using System.Runtime.Versioning;
 using System.Security.Policy;
-using System.Windows;
-using Newtonsoft.Json.Linq;
-using System.IO;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using Microsoft.Win32;
-using System.Linq;
-using System.Windows.Controls;
-using System.Security.Cryptography;
-using Newtonsoft.Json.Linq;
-using static SWriter.IAP;
 
 namespace SWriter
 {
