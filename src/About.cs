@@ -19,11 +19,11 @@ namespace SWriter
         public enum VersionCheckResult
         {
             Pass,
-            SWVerionAbnormal,
-            FWVerionAbnormal,
-            HWVerionAbnormal,
-            FWVerionNotMatch,
-            SWVerionNotMatch,
+            SWVersionAbnormal,
+            FWVersionAbnormal,
+            HWVersionAbnormal,
+            FWVersionNotMatch,
+            SWVersionNotMatch,
             UnKnownError
         }
 
@@ -56,17 +56,17 @@ namespace SWriter
                 // would throw here.
                 if (SWVersion == "" || !DataProcess.IsDouble(sw.Remove(0, 1)))
                 {
-                    SWFWVersionCheckResult = VersionCheckResult.SWVerionAbnormal;
+                    SWFWVersionCheckResult = VersionCheckResult.SWVersionAbnormal;
                     return false;
                 }
                 else if (FWVersion == "" || !DataProcess.IsDouble(fw.Remove(0, 1)))
                 {
-                    SWFWVersionCheckResult = VersionCheckResult.FWVerionAbnormal;
+                    SWFWVersionCheckResult = VersionCheckResult.FWVersionAbnormal;
                     return false;
                 }
                 else if (HWVersion == "" || !DataProcess.IsDouble(hw.Remove(0, 1)))
                 {
-                    SWFWVersionCheckResult = VersionCheckResult.HWVerionAbnormal;
+                    SWFWVersionCheckResult = VersionCheckResult.HWVersionAbnormal;
                     return false;
                 }
 
@@ -83,11 +83,11 @@ namespace SWriter
                 }
                 else if (Convert.ToDouble(sw, CultureInfo.InvariantCulture) > Convert.ToDouble(fw, CultureInfo.InvariantCulture))
                 {
-                    SWFWVersionCheckResult = VersionCheckResult.FWVerionNotMatch;
+                    SWFWVersionCheckResult = VersionCheckResult.FWVersionNotMatch;
                 }
                 else if (Convert.ToDouble(sw, CultureInfo.InvariantCulture) < Convert.ToDouble(fw, CultureInfo.InvariantCulture))
                 {
-                    SWFWVersionCheckResult = VersionCheckResult.SWVerionNotMatch;
+                    SWFWVersionCheckResult = VersionCheckResult.SWVersionNotMatch;
                 }
                 
                 return false;

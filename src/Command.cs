@@ -131,7 +131,7 @@ namespace SWriter
         /// The device's return code, read from reply byte 9. Every exchange above accepts only
         /// Success.
         /// </summary>
-        public enum RetrunCode : int
+        public enum ReturnCode : int
         {
             Success = 0x55,
             CRCError = 0x56,
@@ -218,7 +218,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)RetrunCode.Success)
+                        if (recvCMD[9] != (int)ReturnCode.Success)
                             continue;
 
                         return true;
@@ -272,7 +272,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)RetrunCode.Success)
+                        if (recvCMD[9] != (int)ReturnCode.Success)
                             continue;
 
                         // Uses the count the device sent rather than readSize. The two agree only
@@ -328,7 +328,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)RetrunCode.Success)
+                        if (recvCMD[9] != (int)ReturnCode.Success)
                             continue;
 
                         return true;
@@ -490,7 +490,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)RetrunCode.Success)
+                        if (recvCMD[9] != (int)ReturnCode.Success)
                             continue;
 
                         Array.Copy(recvCMD, 10, recvKeyValue, 0, 32);
@@ -693,7 +693,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)RetrunCode.Success)
+                        if (recvCMD[9] != (int)ReturnCode.Success)
                             continue;
 
                         Array.Copy(recvCMD, recvBuf, recvCMD.Length);
@@ -911,7 +911,7 @@ namespace SWriter
         /// Checks only the length (at least 12) and the CRC of a frame the device sent on its own.
         /// The return code is not checked, and any exception is reported as false.
         /// </summary>
-        public static bool CheckRecviveCommnadFormat(byte[] RecvCMD)
+        public static bool CheckReceiveCommandFormat(byte[] RecvCMD)
         {
             try
             {
@@ -983,7 +983,7 @@ namespace SWriter
         /// Same rules as the overload above, with the byte order passed in. A null source is not
         /// handled here and throws.
         /// </summary>
-        public static byte[] MakeByteArrayByEndianness(byte[] sourceData, int makeArrayLength, ENDIANNESS UseEndiannes)
+        public static byte[] MakeByteArrayByEndianness(byte[] sourceData, int makeArrayLength, ENDIANNESS useEndianness)
         {
             int specifyArrayLength;
 
@@ -995,7 +995,7 @@ namespace SWriter
             byte[] byteArray = new byte[makeArrayLength];
             Array.Clear(byteArray, 0, makeArrayLength);
 
-            if (UseEndiannes == ENDIANNESS.LITTLE_ENDIAN)
+            if (useEndianness == ENDIANNESS.LITTLE_ENDIAN)
             {
                 for (int i = 1; i <= specifyArrayLength; i++)
                     byteArray[i - 1] = sourceData[sourceData.Length - i];
@@ -1031,9 +1031,9 @@ namespace SWriter
         /// Same as the overload above, but with the byte order passed in; the array is still
         /// reversed in place when that order is little endian.
         /// </summary>
-        public static int GetValueFromEndiannessData(byte[] byteData, ENDIANNESS UseEndiannes)
+        public static int GetValueFromEndiannessData(byte[] byteData, ENDIANNESS useEndianness)
         {
-            if (UseEndiannes == ENDIANNESS.LITTLE_ENDIAN)
+            if (useEndianness == ENDIANNESS.LITTLE_ENDIAN)
                 Array.Reverse(byteData);
 
             return Convert.ToInt32(BitConverter.ToString(byteData).Replace("-", ""), 16);

@@ -119,9 +119,9 @@ namespace SWriter
                 //轉換成memoryDataList以方便存或比較時取得
                 for (int i = 0; i < tempData.Length; i += 16)
                 {
-                    byte[] tempTempData = new byte[16];
-                    Array.Copy(tempData, i, tempTempData, 0, 16);
-                    ICConfig.MemoryList_UserData.Add(new MemoryDataStruct(startAddress + i, tempTempData));
+                    byte[] rowData = new byte[16];
+                    Array.Copy(tempData, i, rowData, 0, 16);
+                    ICConfig.MemoryList_UserData.Add(new MemoryDataStruct(startAddress + i, rowData));
                 }
                 return DecoderResult.Success;
             }
@@ -175,31 +175,31 @@ namespace SWriter
                         try
                         {
                             int address = 61952 + Convert.ToInt32(key.Replace("Key", "")) * 16;
-                            string texk = "";
+                            string keyText = "";
                             if (keyAES256)
                             {
-                                texk = keyAES256_Other;
+                                keyText = keyAES256_Other;
                                 keyAES256 = false;
                                 keyAES256_Other = "";
                             }
                             else
                             {
-                                texk = item.Value["keyValue"].ToString().Replace(" ", "").Substring(0, 32);
+                                keyText = item.Value["keyValue"].ToString().Replace(" ", "").Substring(0, 32);
                                 keyAES256 = (bool)item.Value["AES256"];
                                 if (keyAES256)
                                 {
                                     keyAES256_Other = item.Value["keyValue"].ToString().Replace(" ", "").Substring(32, 32);
                                 }
                             }
-                            if (!IsHexString(texk))
+                            if (!IsHexString(keyText))
                             {
                                 return DecoderResult.FormatError;
                             }
-                            if (texk.Length != 32)
+                            if (keyText.Length != 32)
                             {
                                 return DecoderResult.LengthError;
                             }
-                            ICConfig.MemoryList_UserData.Add(new MemoryDataStruct(address, Compute.GetByteArray(texk)));
+                            ICConfig.MemoryList_UserData.Add(new MemoryDataStruct(address, Compute.GetByteArray(keyText)));
                         }
                         catch
                         {
@@ -389,9 +389,9 @@ namespace SWriter
                 //轉換成memoryDataList以方便存或比較時取得
                 for (int i = 0; i < tempData.Length; i += 16)
                 {
-                    byte[] tempTempData = new byte[16];
-                    Array.Copy(tempData, i, tempTempData, 0, 16);
-                    ICConfig.MemoryList_FW.Add(new MemoryDataStruct(startAddress + i, tempTempData));
+                    byte[] rowData = new byte[16];
+                    Array.Copy(tempData, i, rowData, 0, 16);
+                    ICConfig.MemoryList_FW.Add(new MemoryDataStruct(startAddress + i, rowData));
                 }
                 return DecoderResult.Success;
             }
@@ -504,16 +504,16 @@ namespace SWriter
                 //轉換成memoryDataList以方便存或比較時取得
                 for (int i = 0; i < tempData_fw.Length; i += 16)
                 {
-                    byte[] tempTempData = new byte[16];
-                    Array.Copy(tempData_fw, i, tempTempData, 0, 16);
-                    ICConfig.MemoryList_FW.Add(new MemoryDataStruct(fw_startAddress + i, tempTempData));
+                    byte[] rowData = new byte[16];
+                    Array.Copy(tempData_fw, i, rowData, 0, 16);
+                    ICConfig.MemoryList_FW.Add(new MemoryDataStruct(fw_startAddress + i, rowData));
                 }
                 //轉換成memoryDataList以方便存或比較時取得
                 for (int i = 0; i < tempData_nvr.Length; i += 16)
                 {
-                    byte[] tempTempData = new byte[16];
-                    Array.Copy(tempData_nvr, i, tempTempData, 0, 16);
-                    ICConfig.MemoryList_NVR.Add(new MemoryDataStruct(nvr_startAddress + i, tempTempData));
+                    byte[] rowData = new byte[16];
+                    Array.Copy(tempData_nvr, i, rowData, 0, 16);
+                    ICConfig.MemoryList_NVR.Add(new MemoryDataStruct(nvr_startAddress + i, rowData));
                 }
                 return DecoderResult.Success;
             }
@@ -565,16 +565,16 @@ namespace SWriter
                     if (key.Contains("Key"))
                     {
                         int address = 61952 + Convert.ToInt32(key.Replace("Key", "")) * 16;
-                        string texk = "";
+                        string keyText = "";
                         if (keyAES256)
                         {
-                            texk = keyAES256_Other;
+                            keyText = keyAES256_Other;
                             keyAES256 = false;
                             keyAES256_Other = "";
                         }
                         else
                         {
-                            texk = item.Value["keyValue"].ToString().Replace(" ", "").Substring(0, 32);
+                            keyText = item.Value["keyValue"].ToString().Replace(" ", "").Substring(0, 32);
                             keyAES256 = (bool)item.Value["AES256"];
                             ReadIC.SQ710xCompareKeyAES256[Convert.ToInt32(key.Replace("Key", ""))] = (bool)item.Value["AES256"];
                             if (keyAES256)
@@ -582,15 +582,15 @@ namespace SWriter
                                 keyAES256_Other = item.Value["keyValue"].ToString().Replace(" ", "").Substring(32, 32);
                             }
                         }
-                        if (!IsHexString(texk))
+                        if (!IsHexString(keyText))
                         {
                             return DecoderResult.FormatError;
                         }
-                        if (texk.Length != 32)
+                        if (keyText.Length != 32)
                         {
                             return DecoderResult.LengthError;
                         }
-                        ReadIC.MemoryList_SQ710xCompare.Add(new MemoryDataStruct(address, Compute.GetByteArray(texk)));
+                        ReadIC.MemoryList_SQ710xCompare.Add(new MemoryDataStruct(address, Compute.GetByteArray(keyText)));
                     }
                     else if (key.EndsWith("0"))
                     {
@@ -634,7 +634,7 @@ namespace SWriter
         public static string DoSaveFileEncoder(byte[] Key, string pin, bool saveAll = false)
         {
             byte[] iv = new byte[16];
-            EncryptUtil.GeneateRandomNum(iv); //產生一個亂數IV
+            EncryptUtil.GenerateRandomNum(iv); //產生一個亂數IV
             byte[] pinNum = System.Text.Encoding.ASCII.GetBytes(pin); //將PIN碼轉換為byte array
             byte[] merge = new byte[iv.Length + pinNum.Length + Key.Length];
             Buffer.BlockCopy(iv, 0, merge, 0, iv.Length);
@@ -653,7 +653,7 @@ namespace SWriter
             //以上為data，以下為AES的Key
             //所以在此需要放的資料為data(text)+加密IV+AESkey+SHA(PIN+Key)
             byte[] aesKey = new byte[16];
-            EncryptUtil.GeneateRandomNum(aesKey); //產生AES key
+            EncryptUtil.GenerateRandomNum(aesKey); //產生AES key
             text += BitConverter.ToString(EncryptUtil.EncryptAES256_CBC(iv, aesKey)).Replace("-", "") + BitConverter.ToString(aesKey).Replace("-", "");
             byte[] pinKey = new byte[pinNum.Length + Key.Length];
             Buffer.BlockCopy(pinNum, 0, pinKey, 0, pinNum.Length);
@@ -676,9 +676,9 @@ namespace SWriter
             {
                 return LoadFileResult.ContentAbnormal;
             }
-            string hash_lass = loadText.Substring(loadText.Length - 64);
+            string hash_last = loadText.Substring(loadText.Length - 64);
             loadText = loadText.Remove(loadText.Length - 64);
-            if (hash_lass != BitConverter.ToString(EncryptUtil.ComputeSha256(Compute.GetByteArray(loadText))).Replace("-", ""))
+            if (hash_last != BitConverter.ToString(EncryptUtil.ComputeSha256(Compute.GetByteArray(loadText))).Replace("-", ""))
             {
                 return LoadFileResult.ContentAbnormal;
             }
@@ -699,12 +699,12 @@ namespace SWriter
             aesKey = EncryptUtil.DecryptAES128(aesKey, iv);
             loadText = loadText.Remove(loadText.Length - 64);
 
-            byte[] sha = new byte[aesKey.Length + pinNum.Length + Key.Length];
-            Buffer.BlockCopy(aesKey, 0, sha, 0, aesKey.Length);
-            Buffer.BlockCopy(pinNum, 0, sha, aesKey.Length, pinNum.Length);
-            Buffer.BlockCopy(Key, 0, sha, aesKey.Length + pinNum.Length, Key.Length);
-            byte[] sha1 = EncryptUtil.ComputeSha256(sha);
-            string dataText = BitConverter.ToString(EncryptUtil.DecryptAES256_CBC(Compute.GetByteArray(loadText), sha1)).Replace("-", "");
+            byte[] merge = new byte[aesKey.Length + pinNum.Length + Key.Length];
+            Buffer.BlockCopy(aesKey, 0, merge, 0, aesKey.Length);
+            Buffer.BlockCopy(pinNum, 0, merge, aesKey.Length, pinNum.Length);
+            Buffer.BlockCopy(Key, 0, merge, aesKey.Length + pinNum.Length, Key.Length);
+            byte[] sha = EncryptUtil.ComputeSha256(merge);
+            string dataText = BitConverter.ToString(EncryptUtil.DecryptAES256_CBC(Compute.GetByteArray(loadText), sha)).Replace("-", "");
 
             string dataSha = dataText.Substring(dataText.Length - 64);
             dataText = dataText.Remove(dataText.Length - 64);
@@ -745,9 +745,9 @@ namespace SWriter
 
         public static byte[] FileDecrypt(string loadText, byte[] Key, string pin)
         {
-            string hash_lass = loadText.Substring(loadText.Length - 64);
+            string hash_last = loadText.Substring(loadText.Length - 64);
             loadText = loadText.Remove(loadText.Length - 64);
-            if (hash_lass != BitConverter.ToString(EncryptUtil.ComputeSha256(Compute.GetByteArray(loadText))).Replace("-", ""))
+            if (hash_last != BitConverter.ToString(EncryptUtil.ComputeSha256(Compute.GetByteArray(loadText))).Replace("-", ""))
             {
                 return null;
             }
@@ -768,12 +768,12 @@ namespace SWriter
             aesKey = EncryptUtil.DecryptAES128_CBC(aesKey, iv);
             loadText = loadText.Remove(loadText.Length - 64);
 
-            byte[] sha = new byte[aesKey.Length + pinNum.Length + Key.Length];
-            Buffer.BlockCopy(aesKey, 0, sha, 0, aesKey.Length);
-            Buffer.BlockCopy(pinNum, 0, sha, aesKey.Length, pinNum.Length);
-            Buffer.BlockCopy(Key, 0, sha, aesKey.Length + pinNum.Length, Key.Length);
-            byte[] sha1 = EncryptUtil.ComputeSha256(sha);
-            string dataText = BitConverter.ToString(EncryptUtil.DecryptAES128_CBC(Compute.GetByteArray(loadText), sha1)).Replace("-", "");
+            byte[] merge = new byte[aesKey.Length + pinNum.Length + Key.Length];
+            Buffer.BlockCopy(aesKey, 0, merge, 0, aesKey.Length);
+            Buffer.BlockCopy(pinNum, 0, merge, aesKey.Length, pinNum.Length);
+            Buffer.BlockCopy(Key, 0, merge, aesKey.Length + pinNum.Length, Key.Length);
+            byte[] sha = EncryptUtil.ComputeSha256(merge);
+            string dataText = BitConverter.ToString(EncryptUtil.DecryptAES128_CBC(Compute.GetByteArray(loadText), sha)).Replace("-", "");
 
             string dataSha = dataText.Substring(dataText.Length - 64);
             dataText = dataText.Remove(dataText.Length - 64);
@@ -819,7 +819,7 @@ namespace SWriter
         private static string GetSaveText_ICConfig(bool saveAll = false)
         {
             byte[] randomArray = new byte[32];
-            EncryptUtil.GeneateRandomNum(randomArray);
+            EncryptUtil.GenerateRandomNum(randomArray);
             string text = ((int)0x15).ToString("X2") + "00" + (saveAll == true ? "01" : "00") + ((byte)ICDefine.DefSup[(int)ICConfig.ICindex].ProdID).ToString("X2");
             text += BitConverter.ToString(ICConfig.GetICtypeSetting()).Replace("-", "");
             text += BitConverter.ToString(ICConfig.GetProtectSetting()).Replace("-", "");
@@ -873,7 +873,7 @@ namespace SWriter
             if (mod % 32 != 0)
             {
                 byte[] b = new byte[32 - mod];
-                EncryptUtil.GeneateRandomNum(b);
+                EncryptUtil.GenerateRandomNum(b);
                 data += BitConverter.ToString(b).Replace("-", "");
             }
             return data;
@@ -888,9 +888,9 @@ namespace SWriter
             {
                 byte[] Info = Compute.GetByteArray(data[j]);
                 int Address = Convert.ToInt32(BitConverter.ToString(Info, 2, 4).Replace("-", ""), 16);
-                int Type = Info[0];
-                byte[] writedataHex = new byte[Type];
-                System.Array.Copy(Info, 6, writedataHex, 0, Type);
+                int Length = Info[0];
+                byte[] writedataHex = new byte[Length];
+                System.Array.Copy(Info, 6, writedataHex, 0, Length);
                 if (Info[1] == 0)
                 {
                     ICConfig.MemoryList_FW.Add(new MemoryDataStruct(Address, writedataHex));
@@ -920,7 +920,7 @@ namespace SWriter
                 text = ICConfig.MemoryList_FW[i].Data.Length.ToString("X2");
                 text += ((int)0x00).ToString("X2");
                 text += ICConfig.MemoryList_FW[i].Address.ToString("X8") + BitConverter.ToString(ICConfig.MemoryList_FW[i].Data).Replace("-", "");
-                EncryptUtil.GeneateRandomNum(randomArray);
+                EncryptUtil.GenerateRandomNum(randomArray);
                 text += BitConverter.ToString(randomArray).Replace("-", "");
                 data += text.Substring(0, 64);
             }
@@ -929,7 +929,7 @@ namespace SWriter
                 text = ICConfig.MemoryList_UserData[i].Data.Length.ToString("X2");
                 text += ((int)0x01).ToString("X2");
                 text += ICConfig.MemoryList_UserData[i].Address.ToString("X8") + BitConverter.ToString(ICConfig.MemoryList_UserData[i].Data).Replace("-", "");
-                EncryptUtil.GeneateRandomNum(randomArray);
+                EncryptUtil.GenerateRandomNum(randomArray);
                 text += BitConverter.ToString(randomArray).Replace("-", "");
                 data += text.Substring(0, 64);
             }
@@ -938,7 +938,7 @@ namespace SWriter
                 text = ICConfig.MemoryList_NVR[i].Data.Length.ToString("X2");
                 text += ((int)0x02).ToString("X2");
                 text += ICConfig.MemoryList_NVR[i].Address.ToString("X8") + BitConverter.ToString(ICConfig.MemoryList_NVR[i].Data).Replace("-", "");
-                EncryptUtil.GeneateRandomNum(randomArray);
+                EncryptUtil.GenerateRandomNum(randomArray);
                 text += BitConverter.ToString(randomArray).Replace("-", "");
                 data += text.Substring(0, 64);
             }

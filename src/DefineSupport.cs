@@ -29,7 +29,7 @@ namespace SWriter
         public bool Verify = false;
         public bool MainPageDisableProgramAction = false;
         public bool ProgramModeEnable = false;
-        public bool BootOTPSelecttion = false;
+        public bool BootOTPSelection = false;
         public bool BootAction = false;
         public bool BootKey = false;
         public bool EncryptWriteKey = false;

@@ -23,7 +23,7 @@ namespace SWriter
 
 
         /*===========================Do Functions==============================*/
-        public static void GeneateRandomNum(byte[] random)
+        public static void GenerateRandomNum(byte[] random)
         {
             RNGCryptoServiceProvider crypto = new RNGCryptoServiceProvider();
             crypto.GetNonZeroBytes(random);
@@ -212,7 +212,7 @@ namespace SWriter
             return string.Concat(data.Select(x => x.ToString("x2")));
         }
 
-        public static byte[] ECDH_CalculateShareSceret(byte[] otherPublicKeyX, byte[] otherPublicKeyY)
+        public static byte[] ECDH_CalculateShareSecret(byte[] otherPublicKeyX, byte[] otherPublicKeyY)
         {
             Org.BouncyCastle.Math.BigInteger privateKey = new Org.BouncyCastle.Math.BigInteger(ECDH_PrivKey, 16);
             var ecP = Org.BouncyCastle.Asn1.Sec.SecNamedCurves.GetByName("secp256r1");
@@ -228,15 +228,15 @@ namespace SWriter
             Org.BouncyCastle.Crypto.Agreement.ECDHCBasicAgreement ecdh = new Org.BouncyCastle.Crypto.Agreement.ECDHCBasicAgreement();
             Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters privateKeyParams = new Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters(privateKey, ecDomainParams);
             ecdh.Init(privateKeyParams);
-            byte[] forResult = ecdh.CalculateAgreement(publicKey).ToByteArrayUnsigned();
-            if (forResult.Length < 32)
+            byte[] secret = ecdh.CalculateAgreement(publicKey).ToByteArrayUnsigned();
+            if (secret.Length < 32)
             {
-                byte[] newCount = new byte[32];
-                Array.Copy(forResult, 0, newCount, (32 - forResult.Length), forResult.Length);
-                return newCount;
+                byte[] paddedSecret = new byte[32];
+                Array.Copy(secret, 0, paddedSecret, (32 - secret.Length), secret.Length);
+                return paddedSecret;
             }
 
-            return forResult;
+            return secret;
         }
     }
 }

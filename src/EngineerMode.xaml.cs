@@ -94,14 +94,14 @@ namespace SWriter
                 byte[] recvData = new byte[64];
                 // Waits up to 3000 ms for the result packet; any nonzero code is logged by its
                 // HID_RESULT name, and testResult stays false, so the box shows "Fail".
-                int recvResult = UsbControl.RecvFormUSB(MainWindow._stream, recvData, 3000);
+                int recvResult = UsbControl.RecvFromUSB(MainWindow._stream, recvData, 3000);
                 if (recvResult != 0)
                 {
                     addLog("Wait Test Reult : " + ((UsbControl.HID_RESULT)recvResult).ToString() + "\n");
                     return;
                 }
                 // Byte 2 of the reply must be 226 to be accepted as a test-result packet.
-                if (!Command.CheckRecviveCommnadFormat(recvData) || recvData[2] != 226)
+                if (!Command.CheckReceiveCommandFormat(recvData) || recvData[2] != 226)
                 {
                     addLog("Test Reult Command Format Abnoraml\n");
                     return;

@@ -89,8 +89,8 @@ namespace SWriter
                     IAP_FWCRC16 = new byte[2];
 
                     byte[] TmpInfo = new byte[32];
-                    byte[] FileTmpCRC = new byte[30];
-                    byte[] DataCRC = new byte[30];
+                    byte[] FileHash = new byte[30];
+                    byte[] DataHash = new byte[30];
                     byte[] InfoECDHKey = new byte[2] { 0x00, 0x00 };
                     byte[] Data1 = new byte[256];
                     byte[] IV = new byte[16];
@@ -99,12 +99,12 @@ namespace SWriter
 
                     Array.Copy(TmpIAP_FWData, 0, TmpInfo, 0, 32);
                     byte[] TmpDecrypt = EncryptUtil.DecryptAES128_CBC(TmpInfo, EncryptUtil.fileDefaultKey);
-                    Array.Copy(TmpDecrypt, 0, FileTmpCRC, 0, 30);
+                    Array.Copy(TmpDecrypt, 0, FileHash, 0, 30);
                     Array.Copy(TmpDecrypt, 30, IAP_FWCRC16, 0, 2);
                     Array.Copy(TmpIAP_FWData, 32, IAP_FWData, 0, TmpIAP_FWData.Length - 32);
-                    Array.Copy(EncryptUtil.ComputeSha256(InfoECDHKey.Concat(IAP_FWData).ToArray()), 0, DataCRC, 0, 30);
+                    Array.Copy(EncryptUtil.ComputeSha256(InfoECDHKey.Concat(IAP_FWData).ToArray()), 0, DataHash, 0, 30);
 
-                    if (Compute.ByteArrayCompare(FileTmpCRC, DataCRC) == false)
+                    if (Compute.ByteArrayCompare(FileHash, DataHash) == false)
                     {
                         MessageBox.Show(this.FindResource("IAPCheckFWFileFormatFail").ToString());
                         return;

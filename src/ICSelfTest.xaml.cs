@@ -60,11 +60,11 @@ namespace SWriter
                 return;
             }
             byte[] recvData = new byte[64];
-            if (UsbControl.RecvFormUSB(MainWindow._stream, recvData) != 0)
+            if (UsbControl.RecvFromUSB(MainWindow._stream, recvData) != 0)
             {
                 return;
             }
-            if (!Command.CheckRecviveCommnadFormat(recvData) || recvData[2] != (byte)Command.CMD.ICSelfTest)
+            if (!Command.CheckReceiveCommandFormat(recvData) || recvData[2] != (byte)Command.CMD.ICSelfTest)
             {
                 return;
             }

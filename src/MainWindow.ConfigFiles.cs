@@ -161,7 +161,7 @@ namespace SWriter
             ICConfig.LockConfiguration = DefSup.LockConfiguration ? CB_LockConfiguration.IsChecked.Value : false;
             ICConfig.LockKeyMemory = DefSup.LockKeyMemory ? CB_LockKeyMemory.IsChecked.Value : false;
             ICConfig.LockSmallZone = DefSup.LockSmallZone ? CB_LockSmallZone.IsChecked.Value : false;
-            ICConfig.BootOTPSelection = DefSup.BootOTPSelecttion;
+            ICConfig.BootOTPSelection = DefSup.BootOTPSelection;
             ICConfig.BootOTPSelectionValue = (BootOTPSelection)(ICConfig.BootOTPSelection? (int)GetBootOTPSelection(CB_BootOTPSelect.SelectedItem.ToString()) : 0);
             ICConfig.BootAction = DefSup.BootAction;
             ICConfig.BootActionValue = (BootAction)(ICConfig.BootAction ? (int)GetBootAction(CB_BootAction.SelectedItem.ToString()) : 0);
@@ -441,7 +441,7 @@ namespace SWriter
             }
 
             byte[] extendInfo = new byte[32];
-            GeneateRandomNum(extendInfo);
+            GenerateRandomNum(extendInfo);
             // Bytes 28 to 31 carry one flag each in bit 0: save-all, read-only, protect mode and
             // key source. The other bits stay random. The loader reads the flags back from these
             // same four bytes, so their order must not change.

@@ -213,11 +213,11 @@ namespace SWriter
             // Example: a delay setting of 150 gives 11500.
             if (ICConfig.PowerOnDelay)
             {
-                result = UsbControl.RecvFormUSB(_stream, recv, 10000 + (ICConfig.PowerOnDelayTime * 10));
+                result = UsbControl.RecvFromUSB(_stream, recv, 10000 + (ICConfig.PowerOnDelayTime * 10));
             }
             else
             {
-                result = UsbControl.RecvFormUSB(_stream, recv, 10000);
+                result = UsbControl.RecvFromUSB(_stream, recv, 10000);
             }
             // A result of 2 means timeout. Any other non-zero result is a communication failure.
             if (result == 2)
@@ -233,7 +233,7 @@ namespace SWriter
 
             // The reply must be well formed and answer the DoAction command. Otherwise it is
             // treated as a communication failure.
-            if (!Command.CheckRecviveCommnadFormat(recv) || recv[(int)Command.Index.CMD1] != (byte)Command.CMD.DoAction)
+            if (!Command.CheckReceiveCommandFormat(recv) || recv[(int)Command.Index.CMD1] != (byte)Command.CMD.DoAction)
             {
                 NowActionResultStr = this.FindResource("CommandCommunicationFail").ToString();
                 return;
@@ -391,11 +391,11 @@ namespace SWriter
             // setting.
             if (ICConfig.PowerOnDelay)
             {
-                result = UsbControl.RecvFormUSB(_stream, recv, 10000 + (ICConfig.PowerOnDelayTime * 10));
+                result = UsbControl.RecvFromUSB(_stream, recv, 10000 + (ICConfig.PowerOnDelayTime * 10));
             }
             else
             {
-                result = UsbControl.RecvFormUSB(_stream, recv, 10000);
+                result = UsbControl.RecvFromUSB(_stream, recv, 10000);
             }
             if (result == 2)
             {
@@ -408,7 +408,7 @@ namespace SWriter
                 return;
             }
 
-            if (!Command.CheckRecviveCommnadFormat(recv) || recv[(int)Command.Index.CMD1] != (byte)Command.CMD.DoAction)
+            if (!Command.CheckReceiveCommandFormat(recv) || recv[(int)Command.Index.CMD1] != (byte)Command.CMD.DoAction)
             {
                 NowActionResultStr = this.FindResource("CommandCommunicationFail").ToString();
                 return;
@@ -500,7 +500,7 @@ namespace SWriter
                 }
 
                 //Create ECDH Share Key
-                byte[] tempKey = EncryptUtil.ECDH_CalculateShareSceret(peerPubKeyX, peerPubKeyY);
+                byte[] tempKey = EncryptUtil.ECDH_CalculateShareSecret(peerPubKeyX, peerPubKeyY);
                 // Only the first 16 bytes of the shared secret are kept as ECDHSecretKey.
                 Array.Copy(tempKey, 0, EncryptUtil.ECDHSecretKey, 0, 16);
                 return true;
@@ -626,7 +626,7 @@ namespace SWriter
                 Canvas_LockSmallZone.Visibility = (ICDefine.DefSup[SelectICindex].LockSmallZone ? Visibility.Visible : Visibility.Collapsed);
                 Canvas_LoadFW.Visibility = (ICDefine.DefSup[SelectICindex].LoadFWFile ? Visibility.Visible : Visibility.Collapsed);
                 Canvas_LoadUserData.Visibility = (ICDefine.DefSup[SelectICindex].LoadUserData ? Visibility.Visible : Visibility.Collapsed);
-                Canvas_BootOTPSelect.Visibility = (ICDefine.DefSup[SelectICindex].BootOTPSelecttion ? Visibility.Visible : Visibility.Collapsed);
+                Canvas_BootOTPSelect.Visibility = (ICDefine.DefSup[SelectICindex].BootOTPSelection ? Visibility.Visible : Visibility.Collapsed);
                 Canvas_BootAction.Visibility = (ICDefine.DefSup[SelectICindex].BootAction ? Visibility.Visible : Visibility.Collapsed);
                 Canvas_BootKey.Visibility = (ICDefine.DefSup[SelectICindex].BootKey ? Visibility.Visible : Visibility.Collapsed);
                 Canvas_EncryptWriteKey.Visibility = (ICDefine.DefSup[SelectICindex].EncryptWriteKey ? Visibility.Visible : Visibility.Collapsed);

@@ -97,19 +97,19 @@ namespace SWriter
         {
             switch (checkResult)
             {
-                case About.VersionCheckResult.SWVerionAbnormal:
+                case About.VersionCheckResult.SWVersionAbnormal:
                     return this.FindResource("SWVerAbnormal").ToString();
 
-                case About.VersionCheckResult.FWVerionAbnormal:
+                case About.VersionCheckResult.FWVersionAbnormal:
                     return this.FindResource("FWVerAbnormal").ToString();
 
-                case About.VersionCheckResult.HWVerionAbnormal:
+                case About.VersionCheckResult.HWVersionAbnormal:
                     return this.FindResource("HWVerAbnormal").ToString();
 
-                case About.VersionCheckResult.FWVerionNotMatch:
+                case About.VersionCheckResult.FWVersionNotMatch:
                     return this.FindResource("SWFWVerNotMatchMsg_UpFW").ToString();
 
-                case About.VersionCheckResult.SWVerionNotMatch:
+                case About.VersionCheckResult.SWVersionNotMatch:
                     return this.FindResource("SWFWVerNotMatchMsg_UpSW").ToString();
 
                 case About.VersionCheckResult.UnKnownError:

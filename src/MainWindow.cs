@@ -201,18 +201,18 @@ namespace SWriter
           
                 
                 #region 抓取USB改變時接收的字串
-                string test = e.ToString();
+                string usbEventText = e.ToString();
                 #endregion
 
                 #region 判斷是不是接收到是自己設定的USB_VID和_USB_PID
                 // Only HID events whose text contains this device's VID and PID as 4-digit
                 // uppercase hex are handled. Other USB devices are ignored.
-                if (test.Contains("HID") && test.Contains("VID_" + UsbControl.Vid.ToString("X4") + "&PID_" + UsbControl.Pid.ToString("X4")))
+                if (usbEventText.Contains("HID") && usbEventText.Contains("VID_" + UsbControl.Vid.ToString("X4") + "&PID_" + UsbControl.Pid.ToString("X4")))
                 #endregion
                 {
                     #region 接收到移除裝置指令時,關掉 HID 串流連接
                     //接收到移除裝置指令時
-                    if (test.Contains("RemoveComplete"))
+                    if (usbEventText.Contains("RemoveComplete"))
                     {
                         //工程模式中拔出
                         if (TabCon.SelectedItem == Tab_EngineerMode)
@@ -227,7 +227,7 @@ namespace SWriter
 
                     #region 判斷裝置插上時,開啟USB Stream
                     //偵測硬體裝置插上判斷
-                    else if (test.Contains("Arrival"))
+                    else if (usbEventText.Contains("Arrival"))
                     {
                         //讀取 HID 串流資訊
                         _stream = UsbControl.GetHidStream();
@@ -265,7 +265,7 @@ namespace SWriter
                         }
 
                         //處理預設監聽指令
-                        if (recvData[2] == (byte)Command.CMD.ReceiveDeviceActionReport && Command.CheckRecviveCommnadFormat(recvData))
+                        if (recvData[2] == (byte)Command.CMD.ReceiveDeviceActionReport && Command.CheckReceiveCommandFormat(recvData))
                         {
                             this.Dispatcher.Invoke(() =>
                             {
@@ -292,7 +292,7 @@ namespace SWriter
                         if (decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadICInformation && decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadSQ710xChipCodeIndex && decrypt_responseData_Listen[2] != (byte)Command.CMD.SendReadICInformation_SQ710x_TestKey
                             && decrypt_responseData_Listen[2] != (byte)Command.CMD.DoAction && decrypt_responseData_Listen[2] != (byte)Command.CMD.EngineerModeReceiveTestResult && decrypt_responseData_Listen[2] != (byte)Command.CMD.ICSelfTest)
                             continue;
-                        if (Command.CheckRecviveCommnadFormat(decrypt_responseData_Listen))
+                        if (Command.CheckReceiveCommandFormat(decrypt_responseData_Listen))
                         {
                             UsbControl.responseData_Listen = recvData;
                             UsbControl.usbListenStatus = UsbControl.USBListenStatus.Responded;
@@ -523,10 +523,10 @@ namespace SWriter
 
             //接收動作回復封包
             ProgressBarIsIndeterminate(true);
-            byte[] recviveData = new byte[64];
+            byte[] receiveData = new byte[64];
             // The wait grows with the power-on delay. PowerOnDelayTime is in 10 ms units, so 1.5 s
             // is stored as 150 and adds 1500 ms to the 10 s base.
-            int result = UsbControl.RecvFormUSB(_stream, recviveData, 10000 + ReadIC.PowerOnDelayTime * 10);
+            int result = UsbControl.RecvFromUSB(_stream, receiveData, 10000 + ReadIC.PowerOnDelayTime * 10);
             ProgressBarIsIndeterminate(false);
 
             if (result != 0)
@@ -534,19 +534,19 @@ namespace SWriter
                 NowActionResultStr = this.FindResource("CommandCommunicationFail").ToString();
                 return;
             }
-            if (!Command.CheckRecviveCommnadFormat(recviveData) || recviveData[2] != (byte)Command.CMD.SendReadICInformation)
+            if (!Command.CheckReceiveCommandFormat(receiveData) || receiveData[2] != (byte)Command.CMD.SendReadICInformation)
             {
                 NowActionResultStr = this.FindResource("CommandCommunicationFail").ToString();
                 return;
             }
 
             //檢查動作執行結果
-            if (recviveData[9] != (byte)Command.ReadICResult.Ready)
+            if (receiveData[9] != (byte)Command.ReadICResult.Ready)
             {
                 //顯示執行狀態(或類型)
                 try
                 {
-                    NowActionResultStr = ((Command.ReadICResult)recviveData[9]).GetEnumDescription();
+                    NowActionResultStr = ((Command.ReadICResult)receiveData[9]).GetEnumDescription();
                 }
                 catch
                 {

@@ -45,7 +45,7 @@ namespace SWriter
             switch (button.Name)
             {
                 case "Btn_Yes":
-                    if (CheckPinForamt())
+                    if (CheckPinFormat())
                     {
                         PinCode = TB_Pin.Text;
                         // Setting DialogResult closes the dialog; on failure it stays open showing
@@ -59,7 +59,7 @@ namespace SWriter
             }
         }
 
-        private bool CheckPinForamt()
+        private bool CheckPinFormat()
         {
             // The length check comes first, so a short PIN reports the length error even when the
             // confirmation also differs.

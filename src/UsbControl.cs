@@ -136,7 +136,7 @@ namespace SWriter
         /// Waits for a reply to a command that was already sent; unlike SendToUSB it always
         /// decrypts, so it is meant for encrypted exchanges only.
         /// </summary>
-        public static int RecvFormUSB(HidStream _stream, byte[] recvBuf, int timeout_ms = 10000)
+        public static int RecvFromUSB(HidStream _stream, byte[] recvBuf, int timeout_ms = 10000)
         {
             if (_stream == null)
             {

@@ -7,9 +7,9 @@ namespace SWriter.Tests
     {
         [Theory]
         [InlineData("V1.30 (20240501)", true, "Pass")]
-        [InlineData("V1.20", false, "FWVerionNotMatch")]
-        [InlineData("V1.40", false, "SWVerionNotMatch")]
-        [InlineData("?????", false, "FWVerionAbnormal")]
+        [InlineData("V1.20", false, "FWVersionNotMatch")]
+        [InlineData("V1.40", false, "SWVersionNotMatch")]
+        [InlineData("?????", false, "FWVersionAbnormal")]
         public void CheckVersionComparesSoftwareAndFirmware(string firmware, bool pass, string result)
         {
             About.FWVersion = firmware;

@@ -23,7 +23,7 @@ namespace SWriter.Tests
             byte[] peerPublic = ((ECPublicKeyParameters)peer.Public).Q.GetEncoded();
 
             EncryptUtil.ECDH_GenerateKeyPair();
-            byte[] secret = EncryptUtil.ECDH_CalculateShareSceret(peerPublic.Skip(1).Take(32).ToArray(), peerPublic.Skip(33).ToArray());
+            byte[] secret = EncryptUtil.ECDH_CalculateShareSecret(peerPublic.Skip(1).Take(32).ToArray(), peerPublic.Skip(33).ToArray());
 
             ECDHBasicAgreement agreement = new ECDHBasicAgreement();
             agreement.Init(peer.Private);

@@ -29,7 +29,7 @@ namespace SWriter.Tests
             byte[] data = { 0xA1, 0xA2, 0xA3, 0xA4, 0xA5 };
 
             byte[] write = Command.MakeWriteCmd(address, data, Command.RWMode.FWData);
-            Assert.True(Command.CheckRecviveCommnadFormat(write));
+            Assert.True(Command.CheckReceiveCommandFormat(write));
             Assert.Equal(16, Value(write, 0));
             Assert.Equal((byte)Command.CMD.WriteFWData, write[2]);
             Assert.Equal(Command.MakeByteArrayByEndianness(address, 4), write[3..7]);
@@ -47,7 +47,7 @@ namespace SWriter.Tests
 
             byte[] para = { 1, 2, 3, 4, 5, 6 };
             byte[] other = Command.MakeOtherCmd(Command.CMD.DoAction, para, new byte[] { 0x05 });
-            Assert.True(Command.CheckRecviveCommnadFormat(other));
+            Assert.True(Command.CheckReceiveCommandFormat(other));
             Assert.Equal(12, Value(other, 0));
             Assert.Equal((byte)Command.CMD.DoAction, other[2]);
             Assert.Equal(para, other[3..9]);
@@ -59,7 +59,7 @@ namespace SWriter.Tests
             ICConfig.BootActionValue = BootAction.HoldMCU;
             ICConfig.BootKeyContent = "00112233445566778899AABBCCDDEEFF";
             byte[] info = Command.MakeSendInfoCmd();
-            Assert.True(Command.CheckRecviveCommnadFormat(info));
+            Assert.True(Command.CheckReceiveCommandFormat(info));
             Assert.Equal(45, Value(info, 0));
             Assert.Equal((byte)Command.CMD.SendInformation, info[2]);
             Assert.Equal((byte)ProductID.SQ7705_USR, info[9]);
@@ -73,9 +73,9 @@ namespace SWriter.Tests
         public void ABrokenCrcFailsTheCheck()
         {
             byte[] frame = Command.MakeOtherCmd(Command.CMD.RequestSWriterStatus, null, new byte[] { 0x55, 0x01 });
-            Assert.True(Command.CheckRecviveCommnadFormat(frame));
+            Assert.True(Command.CheckReceiveCommandFormat(frame));
             frame[10] ^= 0x01;
-            Assert.False(Command.CheckRecviveCommnadFormat(frame));
+            Assert.False(Command.CheckReceiveCommandFormat(frame));
         }
     }
 }
