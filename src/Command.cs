@@ -218,7 +218,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)ReturnCode.Success)
+                        if (recvCMD[(int)Index.DATA1] != (int)ReturnCode.Success)
                             continue;
 
                         return true;
@@ -272,7 +272,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)ReturnCode.Success)
+                        if (recvCMD[(int)Index.DATA1] != (int)ReturnCode.Success)
                             continue;
 
                         // Uses the count the device sent rather than readSize. The two agree only
@@ -328,7 +328,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)ReturnCode.Success)
+                        if (recvCMD[(int)Index.DATA1] != (int)ReturnCode.Success)
                             continue;
 
                         return true;
@@ -490,7 +490,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)ReturnCode.Success)
+                        if (recvCMD[(int)Index.DATA1] != (int)ReturnCode.Success)
                             continue;
 
                         Array.Copy(recvCMD, 10, recvKeyValue, 0, 32);
@@ -693,7 +693,7 @@ namespace SWriter
                         if (calculateChecksum != GetValueFromEndiannessData(chkByteValue))
                             continue;
 
-                        if (recvCMD[9] != (int)ReturnCode.Success)
+                        if (recvCMD[(int)Index.DATA1] != (int)ReturnCode.Success)
                             continue;
 
                         Array.Copy(recvCMD, recvBuf, recvCMD.Length);
@@ -737,14 +737,14 @@ namespace SWriter
             Array.Copy(MakeByteArrayByEndianness(tmpArr, 2), 0, tmpCmd, 0, 2);
 
 
-            // These bytes match CMD.WriteFWData, CMD.WriteNVR and CMD.WriteUserData. Any mode
-            // other than FWData or NVR, SQ710xCompare included, is sent as a user-data write.
+            // Any mode other than FWData or NVR, SQ710xCompare included, is sent as a user-data
+            // write.
             if (wMode == RWMode.FWData)//FWDATA
-                tmpCmd[2] = 0x21;
+                tmpCmd[2] = (byte)CMD.WriteFWData;
             else if (wMode == RWMode.NVR)
-                tmpCmd[2] = 0x22;
+                tmpCmd[2] = (byte)CMD.WriteNVR;
             else//FlashData
-                tmpCmd[2] = 0x20;
+                tmpCmd[2] = (byte)CMD.WriteUserData;
 
             Array.Copy(MakeByteArrayByEndianness(address, 4), 0, tmpCmd, 3, 4);
             tmpArr[0] = Convert.ToByte((writeData.Length >> 8) & 0xFF);
@@ -777,13 +777,12 @@ namespace SWriter
             tmpArr[1] = 0x0B;
             Array.Copy(MakeByteArrayByEndianness(tmpArr, 2), 0, tmpCmd, 0, 2);
 
-            // These bytes match CMD.ReadFWData, CMD.ReadNVR and CMD.ReadUserData.
             if (rMode == RWMode.FWData)//FWDATA
-                tmpCmd[2] = 0x31;
+                tmpCmd[2] = (byte)CMD.ReadFWData;
             else if (rMode == RWMode.NVR)
-                tmpCmd[2] = 0x32;
+                tmpCmd[2] = (byte)CMD.ReadNVR;
             else
-                tmpCmd[2] = 0x30;
+                tmpCmd[2] = (byte)CMD.ReadUserData;
             
             Array.Copy(MakeByteArrayByEndianness(address, 4), 0, tmpCmd, 3, 4);
             tmpArr[0] = Convert.ToByte((readSize >> 8) & 0xFF);
@@ -817,7 +816,7 @@ namespace SWriter
 
             Array.Copy(MakeByteArrayByEndianness(tmpArr, 2), 0, tmpCmd, 0, 2);
 
-            tmpCmd[2] = 0x50;
+            tmpCmd[2] = (byte)CMD.SendInformation;
             tmpCmd[9] = (byte)ICDefine.DefSup[(int)ICConfig.ICindex].ProdID;
 
             Array.Copy(ICConfig.GetICtypeSetting(), 0, tmpCmd, 10, 2);
@@ -861,7 +860,7 @@ namespace SWriter
             tmpArr[1] = Convert.ToByte(cmdLength & 0xFF);
             Array.Copy(MakeByteArrayByEndianness(tmpArr, 2), 0, tmpCmd, 0, 2);
 
-            tmpCmd[2] = 0x55;
+            tmpCmd[2] = (byte)CMD.SendECDHPublicKey;
             tmpCmd[8] = (byte)keyCoord;
             Array.Copy(keyValue, 0,tmpCmd, 9, keyValue.Length);
 

@@ -55,14 +55,14 @@ namespace SWriter
                 ICConfig.MemoryList_UserData.Clear();
                 int startAddress;
                 int size;
-                if (MainWindow.SelectICindex == 9)
+                if (MainWindow.SelectICindex == (int)ICIndex.SQ7705_ADM)
                 {
                     startAddress = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_UserData.StartAddress;
                     size = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_UserData.Size = Tar.TarInfo.ADM_EEPROM_SIZE;
                 }
-                else if (MainWindow.SelectICindex == 10)
+                else if (MainWindow.SelectICindex == (int)ICIndex.SQ7705_USR)
                 {
-                    startAddress = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_UserData.StartAddress = ICDefine.DefSup[9].MemoryRange_UserData.StartAddress + Tar.TarInfo.ADM_EEPROM_SIZE;
+                    startAddress = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_UserData.StartAddress = ICDefine.DefSup[(int)ICIndex.SQ7705_ADM].MemoryRange_UserData.StartAddress + Tar.TarInfo.ADM_EEPROM_SIZE;
                     size = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_UserData.Size = 7680 - Tar.TarInfo.ADM_EEPROM_SIZE;
                 }
                 else
@@ -108,7 +108,7 @@ namespace SWriter
                         }
                     }
                 }
-                if (MainWindow.SelectICindex == 9 || MainWindow.SelectICindex == 10)
+                if (MainWindow.SelectICindex == (int)ICIndex.SQ7705_ADM || MainWindow.SelectICindex == (int)ICIndex.SQ7705_USR)
                 {
                     ICConfig.LoadUserDataCRC16 = Crc16Ccitt_FFFF.ComputeChecksumBytes(tempData);
                 }
@@ -421,15 +421,15 @@ namespace SWriter
                 int fw_startAddress;
                 int fw_size;
                 System.IO.StringReader fw_reader;
-                if (MainWindow.SelectICindex == 9)
+                if (MainWindow.SelectICindex == (int)ICIndex.SQ7705_ADM)
                 {
                     fw_startAddress = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_FW.StartAddress;
                     fw_size = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_FW.Size = Tar.TarInfo.ADM_FW_SIZE;
                     fw_reader = new System.IO.StringReader(Tar.TarFileList.Find(x => x.FileName == Tar.TarInfo.ADM_FW_Name).FileContent);
                 }
-                else if (MainWindow.SelectICindex == 10)
+                else if (MainWindow.SelectICindex == (int)ICIndex.SQ7705_USR)
                 {
-                    fw_startAddress = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_FW.StartAddress = ICDefine.DefSup[9].MemoryRange_FW.StartAddress + Tar.TarInfo.ADM_FW_SIZE;
+                    fw_startAddress = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_FW.StartAddress = ICDefine.DefSup[(int)ICIndex.SQ7705_ADM].MemoryRange_FW.StartAddress + Tar.TarInfo.ADM_FW_SIZE;
                     fw_size = ICDefine.DefSup[MainWindow.SelectICindex].MemoryRange_FW.Size = 65536 - Tar.TarInfo.ADM_FW_SIZE;
                     fw_reader = new System.IO.StringReader(Tar.TarFileList.Find(x => x.FileName == Tar.TarInfo.USR_FW_Name).FileContent);
                 }
@@ -797,12 +797,12 @@ namespace SWriter
             ICConfig.SetProtectSetting(new byte[] { tempData[6], tempData[7] });
             ICConfig.SetProgramSetting(new byte[] { tempData[8], tempData[9] });
             ICConfig.SetOptionSetting(new byte[] { tempData[10], tempData[11] });
-            ICConfig.PowerOnDelayTime = (ICConfig.PowerOnDelay == true) ? Command.GetValueFromEndiannessData(new byte[] { tempData[12], tempData[13] }) : 100;
-            ICConfig.OCDDelayTime = (ICConfig.OCDDelay == true) ? (int)tempData[14] : (int)40;
-            ICConfig.ProgMax = (ICConfig.SetProgMax == true) ? Command.GetValueFromEndiannessData(new byte[] { tempData[15], tempData[16], tempData[17], tempData[18] }) : 100000000;
-            ICConfig.BootOTPSelectionValue = (BootOTPSelection)((ICConfig.BootOTPSelection == true) ? (int)tempData[19] : 0x02);
-            ICConfig.BootActionValue = (BootAction)((ICConfig.BootAction == true) ? (int)tempData[20] : 0x01);
-            int encryptKeyLength = (ICConfig.EncryptWriteKey == true) ? (int)tempData[21] : 0x00;
+            ICConfig.PowerOnDelayTime = (ICConfig.PowerOnDelay == true) ? Command.GetValueFromEndiannessData(new byte[] { tempData[12], tempData[13] }) : ICDefine.DefaultValue_PoweronDelayTime;
+            ICConfig.OCDDelayTime = (ICConfig.OCDDelay == true) ? tempData[14] : ICDefine.DefaultValue_OCDDelayTime;
+            ICConfig.ProgMax = (ICConfig.SetProgMax == true) ? Command.GetValueFromEndiannessData(new byte[] { tempData[15], tempData[16], tempData[17], tempData[18] }) : ICDefine.DefaultValue_ProgramMax;
+            ICConfig.BootOTPSelectionValue = (ICConfig.BootOTPSelection == true) ? (BootOTPSelection)tempData[19] : ICDefine.DefaultValue_BootOTPSelection;
+            ICConfig.BootActionValue = (ICConfig.BootAction == true) ? (BootAction)tempData[20] : ICDefine.DefaultValue_BootAction;
+            int encryptKeyLength = (ICConfig.EncryptWriteKey == true) ? tempData[21] : 0x00;
             ICConfig.BLPasswordContent = (ICConfig.BLPassword == true) ? data.Substring(64, 32) : "";
             ICConfig.BLPasswordIsLoad = ICConfig.BLPassword;
             ICConfig.OCDPasswordContent = (ICConfig.OCDPassword == true) ? data.Substring(96, 32) : "";
@@ -891,15 +891,15 @@ namespace SWriter
                 int Length = Info[0];
                 byte[] writedataHex = new byte[Length];
                 System.Array.Copy(Info, 6, writedataHex, 0, Length);
-                if (Info[1] == 0)
+                if (Info[1] == (int)RecordDataType.FWData)
                 {
                     ICConfig.MemoryList_FW.Add(new MemoryDataStruct(Address, writedataHex));
                 }
-                else if (Info[1] == 1)
+                else if (Info[1] == (int)RecordDataType.UserData)
                 {
                     ICConfig.MemoryList_UserData.Add(new MemoryDataStruct(Address, writedataHex));
                 }
-                else if (Info[1] == 2)
+                else if (Info[1] == (int)RecordDataType.NVRData)
                 {
                     ICConfig.MemoryList_NVR.Add(new MemoryDataStruct(Address, writedataHex));
                 }
@@ -918,7 +918,7 @@ namespace SWriter
             for (int i = 0; i < ICConfig.MemoryList_FW.Count; i++)
             {
                 text = ICConfig.MemoryList_FW[i].Data.Length.ToString("X2");
-                text += ((int)0x00).ToString("X2");
+                text += ((int)RecordDataType.FWData).ToString("X2");
                 text += ICConfig.MemoryList_FW[i].Address.ToString("X8") + BitConverter.ToString(ICConfig.MemoryList_FW[i].Data).Replace("-", "");
                 EncryptUtil.GenerateRandomNum(randomArray);
                 text += BitConverter.ToString(randomArray).Replace("-", "");
@@ -927,7 +927,7 @@ namespace SWriter
             for (int i = 0; i < ICConfig.MemoryList_UserData.Count; i++)
             {
                 text = ICConfig.MemoryList_UserData[i].Data.Length.ToString("X2");
-                text += ((int)0x01).ToString("X2");
+                text += ((int)RecordDataType.UserData).ToString("X2");
                 text += ICConfig.MemoryList_UserData[i].Address.ToString("X8") + BitConverter.ToString(ICConfig.MemoryList_UserData[i].Data).Replace("-", "");
                 EncryptUtil.GenerateRandomNum(randomArray);
                 text += BitConverter.ToString(randomArray).Replace("-", "");
@@ -936,7 +936,7 @@ namespace SWriter
             for (int i = 0; i < ICConfig.MemoryList_NVR.Count; i++)
             {
                 text = ICConfig.MemoryList_NVR[i].Data.Length.ToString("X2");
-                text += ((int)0x02).ToString("X2");
+                text += ((int)RecordDataType.NVRData).ToString("X2");
                 text += ICConfig.MemoryList_NVR[i].Address.ToString("X8") + BitConverter.ToString(ICConfig.MemoryList_NVR[i].Data).Replace("-", "");
                 EncryptUtil.GenerateRandomNum(randomArray);
                 text += BitConverter.ToString(randomArray).Replace("-", "");

@@ -100,8 +100,7 @@ namespace SWriter
                     addLog("Wait Test Reult : " + ((UsbControl.HID_RESULT)recvResult).ToString() + "\n");
                     return;
                 }
-                // Byte 2 of the reply must be 226 to be accepted as a test-result packet.
-                if (!Command.CheckReceiveCommandFormat(recvData) || recvData[2] != 226)
+                if (!Command.CheckReceiveCommandFormat(recvData) || recvData[2] != (byte)Command.CMD.EngineerModeReceiveTestResult)
                 {
                     addLog("Test Reult Command Format Abnoraml\n");
                     return;
@@ -185,12 +184,12 @@ namespace SWriter
         }
 
         /// <summary>
-        /// Items numbered 0x51 and above only switch an output (power, display, LED, buzzer) and
+        /// Items from Power_CurrMax_ON on only switch an output (power, display, LED, buzzer) and
         /// return no result, so they have no result box and skip the reply wait.
         /// </summary>
         private bool TestItemIsOnlyAction(TestItem testItem)
         {
-            if ((int)testItem >= 0x51)
+            if (testItem >= TestItem.Power_CurrMax_ON)
             {
                 return true;
             }

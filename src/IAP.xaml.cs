@@ -307,7 +307,7 @@ namespace SWriter
 
         private void GUI_ShowDeviceName()
         {
-            if (BootMode == 2)
+            if (BootMode == (int)IAP_GUI_Ctrl.IAPBootMode.FW_upgrade)
             {
                 TB_IAP_DeviceName.Text = this.FindResource("IAPDeviceNameTitle") + " : Secure Writer Device";
                 TB_IAP_DeviceName.HorizontalContentAlignment = HorizontalAlignment.Left;

@@ -73,11 +73,11 @@ namespace SWriter
 
         public static Boolean Buzzer = false;
         public static Boolean PowerOnDelay = false;
-        public static int PowerOnDelayTime = 100;
+        public static int PowerOnDelayTime = ICDefine.DefaultValue_PoweronDelayTime;
         public static Boolean OCDDelay = false;
-        public static int OCDDelayTime = 40;
+        public static int OCDDelayTime = ICDefine.DefaultValue_OCDDelayTime;
         public static Boolean SetProgMax = false;
-        public static int ProgMax = 100000000;
+        public static int ProgMax = ICDefine.DefaultValue_ProgramMax;
         public static Boolean ProgMax_CounterIsDevice = true;
 
 
@@ -146,11 +146,11 @@ namespace SWriter
 
             Buzzer = false;
             PowerOnDelay = false;
-            PowerOnDelayTime = 100;
+            PowerOnDelayTime = ICDefine.DefaultValue_PoweronDelayTime;
             OCDDelay = false;
-            OCDDelayTime = 40;
+            OCDDelayTime = ICDefine.DefaultValue_OCDDelayTime;
             SetProgMax = false;
-            ProgMax = 100000000;
+            ProgMax = ICDefine.DefaultValue_ProgramMax;
             ProgMax_CounterIsDevice = true;
         }
 

@@ -12,11 +12,11 @@ namespace SWriter
         public const int DefaultValue_ProgramMax = 100000000;
 
         /// <summary>
-        /// Sized to the number of ICIndex entries. Every slot from 0 to 11 must be filled, because
+        /// Sized to the number of ICIndex entries before Count. Every slot must be filled, because
         /// the name loop and the lookups below read each element's fields without checking for
         /// null.
         /// </summary>
-        static public DefineSupport[] DefSup = new DefineSupport[12];
+        static public DefineSupport[] DefSup = new DefineSupport[(int)ICIndex.Count];
         /// <summary>
         /// This is a fixed table of 53 windows for the SQ713x family, filled in address order by
         /// the static constructor.
@@ -259,12 +259,12 @@ namespace SWriter
         }
 
         /// <summary>
-        /// The loop only scans the first three ProgramMode values for a matching description, so
-        /// any later member cannot be found here and yields None.
+        /// The loop only scans the ProgramMode values before Count for a matching description; no
+        /// match yields None.
         /// </summary>
         static public ProgramMode GetProgramMode(string description)
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < (int)ProgramMode.Count; i++)
             {
                 if (((ProgramMode)i).GetEnumDescription() == description)
                 {
@@ -275,12 +275,12 @@ namespace SWriter
         }
 
         /// <summary>
-        /// Only values 0 to 4 are compared against the description; when none of them match, the
-        /// method returns None.
+        /// Only the values before Count are compared against the description; when none of them
+        /// match, the method returns None.
         /// </summary>
         static public BootOTPSelection GetBootOTPSelection(string description)
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < (int)BootOTPSelection.Count; i++)
             {
                 if (((BootOTPSelection)i).GetEnumDescription() == description)
                 {
@@ -292,7 +292,7 @@ namespace SWriter
 
         static public BootAction GetBootAction(string description)
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < (int)BootAction.Count; i++)
             {
                 if (((BootAction)i).GetEnumDescription() == description)
                 {

@@ -162,9 +162,9 @@ namespace SWriter
             ICConfig.LockKeyMemory = DefSup.LockKeyMemory ? CB_LockKeyMemory.IsChecked.Value : false;
             ICConfig.LockSmallZone = DefSup.LockSmallZone ? CB_LockSmallZone.IsChecked.Value : false;
             ICConfig.BootOTPSelection = DefSup.BootOTPSelection;
-            ICConfig.BootOTPSelectionValue = (BootOTPSelection)(ICConfig.BootOTPSelection? (int)GetBootOTPSelection(CB_BootOTPSelect.SelectedItem.ToString()) : 0);
+            ICConfig.BootOTPSelectionValue = ICConfig.BootOTPSelection ? GetBootOTPSelection(CB_BootOTPSelect.SelectedItem.ToString()) : BootOTPSelection.None;
             ICConfig.BootAction = DefSup.BootAction;
-            ICConfig.BootActionValue = (BootAction)(ICConfig.BootAction ? (int)GetBootAction(CB_BootAction.SelectedItem.ToString()) : 0);
+            ICConfig.BootActionValue = ICConfig.BootAction ? GetBootAction(CB_BootAction.SelectedItem.ToString()) : BootAction.None;
             ICConfig.BootKey = DefSup.BootKey;
             ICConfig.BootKeyContent = ICConfig.BootKey ? PB_BootKey_Mask.Password.ToUpper() : "";
             ICConfig.EncryptWriteKey = DefSup.EncryptWriteKey ? CB_EncryptWriteKey.IsChecked.Value : false;
@@ -185,9 +185,9 @@ namespace SWriter
                 ICConfig.LoadUserDataName = "";
                 ICConfig.LoadUserDataCRC16 = null;
             }
-            // This is -1 when the IC has no program mode. The reverse mapping in
+            // This is None when the IC has no program mode. The reverse mapping in
             // SetGUIFromICConfig shows an empty selection for ProgramMode.None.
-            ICConfig.ProgMode = (ProgramMode)(DefSup.ProgramModeEnable ? (int)GetProgramMode(CB_ProgMode.SelectedItem.ToString()) : -1);
+            ICConfig.ProgMode = DefSup.ProgramModeEnable ? GetProgramMode(CB_ProgMode.SelectedItem.ToString()) : ProgramMode.None;
             ICConfig.ProgAction_BlankCheck =   DefSup.BlankCheck ? CB_BlankCheck.IsChecked.Value : false;
             ICConfig.ProgAction_Erase =        DefSup.Erase              ? CB_Erase.IsChecked.Value      : false;
             ICConfig.ProgAction_Write =        DefSup.Write              ? CB_Write.IsChecked.Value      : false;
@@ -196,14 +196,14 @@ namespace SWriter
             ICConfig.PowerOnDelay =            CB_PowerOnDelay.IsChecked.Value;
             // The text box holds seconds and the config stores hundredths. For example, 1.5
             // becomes 150. When the option is off, the value is 100, which is 1 second.
-            ICConfig.PowerOnDelayTime =        ICConfig.PowerOnDelay ? (Int32)(Convert.ToDouble(TB_PowerOnDelay.Text) * 100) : 100;
+            ICConfig.PowerOnDelayTime =        ICConfig.PowerOnDelay ? (Int32)(Convert.ToDouble(TB_PowerOnDelay.Text) * 100) : DefaultValue_PoweronDelayTime;
             ICConfig.OCDDelay =                CB_OCDDelay.IsChecked.Value;
             // When the option is off, the default is 40.
-            ICConfig.OCDDelayTime =            ICConfig.OCDDelay ? Convert.ToInt32(TB_OCDDelay.Text) : 40;
+            ICConfig.OCDDelayTime =            ICConfig.OCDDelay ? Convert.ToInt32(TB_OCDDelay.Text) : DefaultValue_OCDDelayTime;
             ICConfig.SetProgMax =              CB_SetProgMaximum.IsChecked.Value;
             // Thousands separators are removed before parsing, so "1,000" becomes 1000. When the
             // option is off, the limit is 100000000.
-            ICConfig.ProgMax =                 ICConfig.SetProgMax ? Convert.ToInt32(TB_SetProgMaximum.Text.Replace(",","")) : 100000000;
+            ICConfig.ProgMax =                 ICConfig.SetProgMax ? Convert.ToInt32(TB_SetProgMaximum.Text.Replace(",","")) : DefaultValue_ProgramMax;
             // When no maximum is set, the counter source defaults to the device.
             ICConfig.ProgMax_CounterIsDevice = ICConfig.SetProgMax ? (bool)RB_SetProgMax_Device.IsChecked : true;
         }

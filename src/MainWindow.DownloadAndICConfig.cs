@@ -219,8 +219,8 @@ namespace SWriter
             {
                 result = UsbControl.RecvFromUSB(_stream, recv, 10000);
             }
-            // A result of 2 means timeout. Any other non-zero result is a communication failure.
-            if (result == 2)
+            // Any non-zero result but a read timeout is a communication failure.
+            if (result == (int)UsbControl.HID_RESULT.READ_TIMEOUT)
             {
                 NowActionResultStr = this.FindResource("Timeout").ToString();
                 return;
@@ -397,7 +397,7 @@ namespace SWriter
             {
                 result = UsbControl.RecvFromUSB(_stream, recv, 10000);
             }
-            if (result == 2)
+            if (result == (int)UsbControl.HID_RESULT.READ_TIMEOUT)
             {
                 NowActionResultStr = this.FindResource("Timeout").ToString();
                 return;
@@ -601,9 +601,9 @@ namespace SWriter
             // the program maximum.
             TB_PowerOnDelay.Text = (1.0).ToString();
             CB_OCDDelay.IsChecked = false;
-            TB_OCDDelay.Text = (40).ToString();
+            TB_OCDDelay.Text = ICDefine.DefaultValue_OCDDelayTime.ToString();
             CB_SetProgMaximum.IsChecked = false;
-            TB_SetProgMaximum.Text = (100000000).ToString();
+            TB_SetProgMaximum.Text = ICDefine.DefaultValue_ProgramMax.ToString();
             RB_SetProgMax_Device.IsChecked = true;
             RB_SetProgMax_Dongle.IsChecked = !RB_SetProgMax_Device.IsChecked;
         }

@@ -193,7 +193,7 @@ namespace SWriter
                 CB_PowerOnDelay_ReadIC.IsChecked = false;
                 TB_PowerOnDelay_ReadIC.Text = (1).ToString();
                 CB_OCDDelay_ReadIC.IsChecked = false;
-                TB_OCDDelay_ReadIC.Text = (40).ToString();
+                TB_OCDDelay_ReadIC.Text = ICDefine.DefaultValue_OCDDelayTime.ToString();
 
                 // Switch to SQ710x Compare
                 if (SP_SQ710xCompare_ReadIC.Visibility == Visibility.Visible)
@@ -400,9 +400,8 @@ namespace SWriter
                 Menu_Test.Visibility = Visibility.Visible;
 
                 CB_ICType_ReadIC.Items.Clear();
-                // Debug mode lists the first 12 entries of DefSup; DefSup must hold at least 12
-                // entries.
-                for (int i = 0; i < 12; i++)
+                // Debug mode lists every DefSup entry, readable or not.
+                for (int i = 0; i < (int)ICIndex.Count; i++)
                 {
                     CB_ICType_ReadIC.Items.Add(ICDefine.DefSup[i].Name);
                 }

@@ -51,7 +51,7 @@ namespace SWriter
                     ICConfig.LoadFWFileCRC16 = null;
                     ICConfig.MemoryList_FW.Clear();
                     //特定IC NVR資料和UserData資料一同刪除
-                    if (SelectICindex == 9 || SelectICindex == 10)
+                    if (SelectICindex == (int)ICIndex.SQ7705_ADM || SelectICindex == (int)ICIndex.SQ7705_USR)
                     {
                         TB_LoadNVRCRC16.Text = string.Empty;
                         ICConfig.LoadNVRCRC16 = null;

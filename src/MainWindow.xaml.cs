@@ -83,9 +83,8 @@ namespace SWriter
             UsbMonitor = new UsbMonitorManager(this, true);
             UsbMonitor.UsbDeviceInterface += UsbMonitor_UsbUpdate;
 
-            // Only the first 12 entries of ICDefine.DefSup are listed; an entry beyond index 11
-            // never reaches either chip combo box.
-            for (int i = 0; i < 12; i++)
+            // Every ICDefine.DefSup entry, one per ICIndex before Count, is listed.
+            for (int i = 0; i < (int)ICIndex.Count; i++)
             {
                 CB_ICType.Items.Add(ICDefine.DefSup[i].Name);
                 // Bit 0x80 of the low byte of ProdID marks a chip type as readable, so only those
@@ -101,10 +100,10 @@ namespace SWriter
             CB_ProgMode.SelectedItem = ProgramMode.OCD_4Wire.GetEnumDescription();
             CB_ProgramMode_ReadIC.SelectedItem = ProgramMode.OCD_4Wire.GetEnumDescription();
 
-            for (int i = 1; i < 5; i++)
+            for (int i = 1; i < (int)BootOTPSelection.Count; i++)
                 CB_BootOTPSelect.Items.Add(((BootOTPSelection)i).GetEnumDescription());
 
-            for (int i = 1; i < 5; i++) 
+            for (int i = 1; i < (int)BootAction.Count; i++) 
                 CB_BootAction.Items.Add(((BootAction)i).GetEnumDescription());
 
             // Calling the selection handlers with null sender and args runs their logic once for

@@ -57,10 +57,9 @@ namespace SWriter
 
 
             addLog(BitConverter.ToString(sendBuf).Replace("-", " ") + "\n", 1);
-            // Command bytes 0x55, 0x52, 0x53 and 0xD0 go out in plain text; every other command is
-            // AES-encrypted with the ECDH-derived key, and its reply is decrypted with the same
-            // key.
-            if (sendBuf[2] != 0x55 && sendBuf[2] != 0x52 && sendBuf[2] != 0x53 && sendBuf[2] != 0xD0)
+            // These four commands go out in plain text; every other command is AES-encrypted with
+            // the ECDH-derived key, and its reply is decrypted with the same key.
+            if (sendBuf[2] != (byte)Command.CMD.SendECDHPublicKey && sendBuf[2] != (byte)Command.CMD.RequestFWHWVersion && sendBuf[2] != (byte)Command.CMD.RequestSWriterStatus && sendBuf[2] != (byte)Command.CMD.IAP_RequestDeviceStatus)
             {
                 crypto = true;
                 sendBuf = EncryptUtil.EncryptAES128(sendBuf, EncryptUtil.ECDHSecretKey);
@@ -69,8 +68,7 @@ namespace SWriter
             if (_stream != null && _stream.CanWrite)
             {
                 _stream.WriteTimeout = WRITE_TIMEOUT;
-                // Command 0x52 gets 7000 ms to reply instead of 2500 ms.
-                int maxTimeout = (sendBuf[2] == 0x52) ? READ_FW_VERSION_TIMEOUT : READ_TIMEOUT;
+                int maxTimeout = (sendBuf[2] == (byte)Command.CMD.RequestFWHWVersion) ? READ_FW_VERSION_TIMEOUT : READ_TIMEOUT;
                 Array.Clear(sendBuf_64, 0, 65);
                 Array.Copy(sendBuf, 0, sendBuf_64, 1, sendBuf.Length);
                 try
