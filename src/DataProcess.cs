@@ -820,7 +820,7 @@ namespace SWriter
         {
             byte[] randomArray = new byte[32];
             EncryptUtil.GenerateRandomNum(randomArray);
-            string text = ((int)0x15).ToString("X2") + "00" + (saveAll == true ? "01" : "00") + ((byte)ICDefine.DefSup[(int)ICConfig.ICindex].ProdID).ToString("X2");
+            string text = 0x15.ToString("X2") + "00" + (saveAll == true ? "01" : "00") + ((byte)ICDefine.DefSup[(int)ICConfig.ICindex].ProdID).ToString("X2");
             text += BitConverter.ToString(ICConfig.GetICtypeSetting()).Replace("-", "");
             text += BitConverter.ToString(ICConfig.GetProtectSetting()).Replace("-", "");
             text += BitConverter.ToString(ICConfig.GetProgramSetting()).Replace("-", "");
@@ -830,9 +830,9 @@ namespace SWriter
             text += BitConverter.ToString(BitConverter.GetBytes(ICConfig.ProgMax)).Replace("-", "").Substring(0, 8);
             text += ((int)ICConfig.BootOTPSelectionValue).ToString("X2");
             text += ((int)ICConfig.BootActionValue).ToString("X2");
-            text += ICConfig.EncryptWriteKey ? (ICConfig.EncryptWriteKeyContent.Length / 2).ToString("X2") : ((int)0).ToString("X2");
+            text += ICConfig.EncryptWriteKey ? (ICConfig.EncryptWriteKeyContent.Length / 2).ToString("X2") : 0.ToString("X2");
             text += BitConverter.ToString(randomArray).Replace("-", "");
-            string temp = ((int)0).ToString("X32");
+            string temp = 0.ToString("X32");
             text = text.Substring(0, 64) +
                   ((ICConfig.BLPasswordContent.Length == 32) ? ICConfig.BLPasswordContent : temp) +
                   ((ICConfig.OCDPasswordContent.Length == 32) ? ICConfig.OCDPasswordContent : temp) +

@@ -76,7 +76,7 @@ namespace SWriter
         {
             Microsoft.Win32.OpenFileDialog openFileDlg = new Microsoft.Win32.OpenFileDialog();
             openFileDlg.Filter = "Bin File |*.bin;";
-            if ((bool)openFileDlg.ShowDialog() == true)
+            if (openFileDlg.ShowDialog() == true)
             {
                 Clear();
                 try

@@ -721,12 +721,9 @@ namespace SWriter
             {
                 openFileDialog.Filter = "Intel Hex File |*.h16;*.h128;*.h240";
             }
-            bool? flag = openFileDialog.ShowDialog();
-            bool flag2 = true;
-            // This passes only when ShowDialog returned true. False and null both skip loading.
-            if ((flag.GetValueOrDefault() == flag2) & (flag != null))
+            if (openFileDialog.ShowDialog() == true)
             {
-                TB_LoadFWFileName.Text = (TB_LoadFWFileCRC16.Text = (TB_LoadNVRCRC16.Text = ""));
+                TB_LoadFWFileName.Text = TB_LoadFWFileCRC16.Text = TB_LoadNVRCRC16.Text = "";
                 ICConfig.LoadFWFileName = "";
                 ICConfig.LoadFWFileCRC16 = null;
                 ICConfig.LoadNVRCRC16 = null;

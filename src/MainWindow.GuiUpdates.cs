@@ -316,10 +316,9 @@ namespace SWriter
 
         private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            string str = e.Text;
             // Each typed chunk must be hex on its own; pasted text is caught later by the
             // TextChanged checks.
-            e.Handled = !DataProcess.IsHexString(str);
+            e.Handled = !DataProcess.IsHexString(e.Text);
         }
 
         private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -422,8 +421,8 @@ namespace SWriter
                     tmp2 -= System.Text.RegularExpressions.Regex.Matches(((TextBox)sender).Text.Substring(0, tmp2), ",").Count;
                     // Remove from the caret the digits lost when int parsing drops leading zeros,
                     // so "007" reformatted as "7" moves the caret back by two.
-                    tmp2 -= preLength - string.Format("{0:N0}", value).ToString().Replace(",", "").Length;
-                    ((TextBox)sender).Text = string.Format("{0:N0}", value).ToString();
+                    tmp2 -= preLength - string.Format("{0:N0}", value).Replace(",", "").Length;
+                    ((TextBox)sender).Text = string.Format("{0:N0}", value);
                     ((TextBox)sender).SelectionStart = tmp2 + (preLength - 1) / 3 - (preLength - tmp2 - 1) / 3;
                     break;
                 case "TB_SetProgRetry":
@@ -454,7 +453,6 @@ namespace SWriter
 
         private void TextBox_GotFocus(object sender, RoutedEventArgs e)
         {
-            string str;
             // Masked password boxes take the branch below. If a loaded key is present, the user
             // must agree to clear it before editing, or focus is moved away.
             if (sender.ToString().Contains("PasswordBox") == true)
@@ -535,7 +533,7 @@ namespace SWriter
             {
                 // Grouping commas are removed when the box gets focus, so the text being edited is
                 // raw digits; TBPreText matches that text.
-                TBPreText = ((TextBox)sender).Text = str = ((TextBox)sender).Text.Replace(",", "");
+                TBPreText = ((TextBox)sender).Text = ((TextBox)sender).Text.Replace(",", "");
             }
         }
     }

@@ -33,7 +33,7 @@ namespace SWriter
                 if ((((TextBox)sender).Name == "TB_PowerOnDelay") || (((TextBox)sender).Name == "TB_PowerOnDelay_ReadIC"))
                 {
                     // PowerOnDelay 自動加上小數點兩位
-                    ((TextBox)sender).Text = String.Format("{0:N2}", Convert.ToDouble(((TextBox)sender).Text)).ToString();
+                    ((TextBox)sender).Text = String.Format("{0:N2}", Convert.ToDouble(((TextBox)sender).Text));
                 }
             } catch { }
         }
@@ -183,7 +183,7 @@ namespace SWriter
                 if ((int)ICDefine.DefSup[(int)icIndex].ProdID > 128) SP_Setting_ReadIC.Visibility = Visibility.Visible;
                 else SP_Setting_ReadIC.Visibility = Visibility.Collapsed;
 
-                if ((int)icIndex == (int)ICIndex.SQ7101 || (int)icIndex == (int)ICIndex.SQ7103) SP_SQ710xCompare_ReadIC.Visibility = Visibility.Visible;
+                if (icIndex == ICIndex.SQ7101 || icIndex == ICIndex.SQ7103) SP_SQ710xCompare_ReadIC.Visibility = Visibility.Visible;
                 else SP_SQ710xCompare_ReadIC.Visibility = Visibility.Collapsed;
 
                 // Switching IC type resets the password and delay options to their defaults: no

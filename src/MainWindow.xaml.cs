@@ -115,8 +115,7 @@ namespace SWriter
 
             // Loads the English string resources into the application dictionary, replacing
             // whatever Source it held before.
-            Uri uri = new Uri("Language/StringResources_EN.xaml", UriKind.Relative);
-            Application.Current.Resources.Source = uri;
+            Application.Current.Resources.Source = new Uri("Language/StringResources_EN.xaml", UriKind.Relative);
 
             // The stream is static and shared; the device and version check right after uses it.
             _stream = UsbControl.GetHidStream();

@@ -83,10 +83,9 @@ namespace SWriter
 
         private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            string input = e.Text;
             // PreviewTextInput fires before the text reaches the box, so marking a non-hex chunk
             // handled drops it whole; a paste of "12G4" is rejected entirely, not filtered.
-            e.Handled = !regExp.Match(input).Success;
+            e.Handled = !regExp.Match(e.Text).Success;
         }
 
         private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
