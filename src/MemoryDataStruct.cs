@@ -7,10 +7,10 @@ namespace SWriter
 	{
 		public int Address { get; set; }
 		public byte[] Data { get; set; }
-		public MemoryDataStruct(int add, byte[] vs)
+		public MemoryDataStruct(int address, byte[] data)
 		{
-			this.Address = add;
-			Data = vs;
+			this.Address = address;
+			Data = data;
 		}
 	}
 }

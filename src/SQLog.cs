@@ -1,7 +1,7 @@
 namespace SWriter
 {
     /// <summary>
-    /// Log windows, passed to AppendLog as its targetWin.
+    /// Log levels; callers pass (int)LogLevel.Info to AppendLog as its targetWin, the main log.
     /// </summary>
     class SQLog
     {
