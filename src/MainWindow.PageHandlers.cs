@@ -317,7 +317,7 @@ namespace SWriter
 
                 if (result == DataProcess.DecoderResult.Success)
                 {
-                    AppendLog($"{FindResource("LoadFileSuccessMsg")?.ToString()} ({fileDialog.FileName})\n", 0);
+                    AppendLog($"{FindResource("LoadFileSuccessMsg")?.ToString()} ({fileDialog.FileName})\n", AppendLogMode.Default);
                     TB_SQ710xCompare_FileName.Text = System.IO.Path.GetFileName(fileDialog.FileName);
                 }
                 else if (result == DataProcess.DecoderResult.LengthError)

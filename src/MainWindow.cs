@@ -177,7 +177,7 @@ namespace SWriter
                         // FindResource throws on a missing key.
                         try
                         {
-                            AppendLog(this.FindResource(CheckResult.ToString())?.ToString() + "\n", 0);
+                            AppendLog(this.FindResource(CheckResult.ToString())?.ToString() + "\n", AppendLogMode.Default);
                         }
                         catch { }
                     }
@@ -271,7 +271,7 @@ namespace SWriter
                             {
                                 try
                                 {
-                                    AppendLog(((Command.DeviceActionReport)(recvData[9])).GetEnumDescription() + "\n", 0);
+                                    AppendLog(((Command.DeviceActionReport)(recvData[9])).GetEnumDescription() + "\n", AppendLogMode.Default);
                                 }
                                 catch { }
                             });
@@ -343,7 +343,7 @@ namespace SWriter
             //檢查版本檢查結果
             if (About.SWFWVersionCheckResult != About.VersionCheckResult.Pass)
             {
-                AppendLog(GetVersionCheckResultString(About.SWFWVersionCheckResult) + "\n", 0);
+                AppendLog(GetVersionCheckResultString(About.SWFWVersionCheckResult) + "\n", AppendLogMode.Default);
                 System.Windows.MessageBox.Show(GetVersionCheckResultString(About.SWFWVersionCheckResult));
                 return;
             }
@@ -830,15 +830,15 @@ namespace SWriter
             //顯示動作結果
             if (isActionResult)
             {
-                AppendLog(this.FindResource("ReadICSuccess")?.ToString() + "  (" + Stopwatch.Elapsed.TotalMilliseconds + " ms" + ")" + "\n", 0);
+                AppendLog(this.FindResource("ReadICSuccess")?.ToString() + "  (" + Stopwatch.Elapsed.TotalMilliseconds + " ms" + ")" + "\n", AppendLogMode.Default);
             }
             else if (NowActionResultStr != "")
             {
-                AppendLog(this.FindResource("ReadICFail")?.ToString() + "  (" + NowActionResultStr + ")" + "\n", 0);
+                AppendLog(this.FindResource("ReadICFail")?.ToString() + "  (" + NowActionResultStr + ")" + "\n", AppendLogMode.Default);
             }
             else
             {
-                AppendLog(this.FindResource("ReadICFail")?.ToString() + "\n", 0);
+                AppendLog(this.FindResource("ReadICFail")?.ToString() + "\n", AppendLogMode.Default);
             }
             // The grid is bound to the list even after a failure, so rows read before the error
             // are still shown.
@@ -874,7 +874,7 @@ namespace SWriter
             //檢查版本檢查結果
             if (About.SWFWVersionCheckResult != About.VersionCheckResult.Pass)
             {
-                AppendLog(GetVersionCheckResultString(About.SWFWVersionCheckResult) + "\n", 0);
+                AppendLog(GetVersionCheckResultString(About.SWFWVersionCheckResult) + "\n", AppendLogMode.Default);
                 System.Windows.MessageBox.Show(GetVersionCheckResultString(About.SWFWVersionCheckResult));
                 return;
             }
